@@ -508,7 +508,7 @@ public partial class Main : Node
             // then the destroyed and decided states.
             string banner = _match.P == null || _match.AwaitingSnapshot ? "Synchronising…"
                 : state.Frame < 30 ? "Warping in — good hunting"
-                : me is { Status: PlayerStatus.Destroyed } && !state.Over ? "Fleet destroyed — spectating"
+                : me is { Status: PlayerStatus.Out } && !state.Over ? "Fleet destroyed — spectating"
                 : state.OverTimer > 0 ? "Battle decided…" : "";
             _gameUi.SetBanner(_resultsShown ? "" : banner);
         }
@@ -528,8 +528,8 @@ public partial class Main : Node
             _gameUi.OpenChat();
             GetViewport().SetInputAsHandled();
         }
-        else if ((Key)key.PhysicalKeycode is >= Key._1 and <= Key._9 && !_gameUi.Typing
-                 && _gameUi.PickNumber((int)key.PhysicalKeycode - (int)Key._0))
+        else if ((Key)key.PhysicalKeycode is >= Key.Key1 and <= Key.Key9 && !_gameUi.Typing
+                 && _gameUi.PickNumber((int)key.PhysicalKeycode - (int)Key.Key0))
         {
             GetViewport().SetInputAsHandled();
         }
@@ -684,19 +684,19 @@ public partial class Main : Node
                 _devFlyUntil = _devT + 0.3 + _devRng.NextDouble() * 0.9;
                 _devFlyBits = _devRng.Next(6) switch
                 {
-                    0 => (int)Btn.Thrust,                          // forward
-                    1 => (int)Btn.Thrust | (int)Btn.Left,          // forward + inset left
-                    2 => (int)Btn.Right,                           // inset right
-                    3 => (int)Btn.Left,                            // inset left
-                    4 => (int)Btn.Thrust | (int)Btn.Special,       // forward + special
+                    0 => Buttons.Thrust,                          // forward
+                    1 => Buttons.Thrust | Buttons.Left,          // forward + inset left
+                    2 => Buttons.Right,                           // inset right
+                    3 => Buttons.Left,                            // inset left
+                    4 => Buttons.Thrust | Buttons.Special,       // forward + special
                     _ => 0,                                        // drift
                 };
-                _devFlyBits |= (int)Btn.Fire; // always fire
+                _devFlyBits |= Buttons.Weapon; // always fire
             }
             (string Action, int Bit)[] keys =
             [
-                ("sf_thrust", (int)Btn.Thrust), ("sf_left", (int)Btn.Left),
-                ("sf_right", (int)Btn.Right), ("sf_fire", (int)Btn.Fire), ("sf_special", (int)Btn.Special),
+                ("sf_thrust", Buttons.Thrust), ("sf_left", Buttons.Left),
+                ("sf_right", Buttons.Right), ("sf_fire", Buttons.Weapon), ("sf_special", Buttons.Special),
             ];
             foreach (var key in keys)
                 if ((_devFlyBits & key.Bit) != 0) Input.ActionPress(key.Action);

@@ -155,9 +155,10 @@ public sealed class Session
         if (_match != null) { Send(peer, new Msg("error") { Error = "That match is already in progress." }); return; }
         if (_slots.Count >= MaxPlayers) { Send(peer, new Msg("error") { Error = "Room is full." }); return; }
 
-        // 16 random bytes give a 32-character lowercase hex token. The 6-byte id gives 12
-        // characters.
-        string token = RandomHex(16);
+        // The client keeps the token its hello carries (the server's own), so the registry finds
+        // it seated; only a hello without one (the practice host) gets 16 random bytes as a
+        // 32-character lowercase hex token. The 6-byte id gives 12 characters.
+        string token = m.Token ?? RandomHex(16);
         var fresh = new Client { Id = RandomHex(6), Token = token, Name = Rules.CleanName(m.Name, "Pilot"), Peer = peer };
         _clients.Add(fresh);
         _byPeer[peer] = fresh;

@@ -197,7 +197,7 @@ public static class Ships
         Mass = 5,
         Fire = (s, ship) =>
         {
-            Mechanics.SpawnLaser(s, ship, 96, 2, Look.LArc, 11);
+            Mechanics.SpawnLaser(s, ship, 96, 2, Look.Arc, 11);
             Mechanics.Sound(s, "arc", ship);
         },
         Special = (s, ship) =>
@@ -337,7 +337,7 @@ public static class Ships
         Mass = 2,
         Fire = (s, ship) =>
         {
-            Mechanics.SpawnLaser(s, ship, 110, 1, Look.LNeedle, 8);
+            Mechanics.SpawnLaser(s, ship, 110, 1, Look.Needle, 8);
             Mechanics.Sound(s, "needle", ship);
         },
         SpecialCond = (s, ship) =>

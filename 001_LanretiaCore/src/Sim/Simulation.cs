@@ -340,7 +340,7 @@ public static class Simulation
 
         if (e.K == Kind.Ship && !e.Exploding) ShipPreprocess(s, e);
         else if (e.K == Kind.Asteroid) AsteroidPreprocess(e);
-        else if (!e.App && e.Beh != Behavior.None) Behaviors.Pre(s, e);
+        else if (!e.App && e.Beh != Beh.None) Behaviors.Pre(s, e);
         if (e.Gone) return;
 
         // Collisions sweep each element from X to Nx.

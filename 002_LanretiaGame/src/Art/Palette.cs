@@ -34,15 +34,15 @@ public static class Palette
     /// <summary>Projectile tint by damage element.</summary>
     public static Color LookColor(Look l) => l switch
     {
-        Look.Plasma => Color.FromHtml("#fff3a0"),
-        Look.Burn => Color.FromHtml("#ffb050"),
-        Look.Ion => Color.FromHtml("#ffe070"),
-        Look.Necro => Color.FromHtml("#e0b0ff"),
+        Look.Bolt => Color.FromHtml("#fff3a0"),
+        Look.Shell => Color.FromHtml("#ffb050"),
+        Look.Lance => Color.FromHtml("#ffe070"),
+        Look.Pellet => Color.FromHtml("#e0b0ff"),
         Look.Arc => Color.FromHtml("#7ff8ff"),
-        Look.Bio => Color.FromHtml("#7dff8a"),
-        Look.Psychic => Color.FromHtml("#ff5040"),
-        Look.Cryo => Color.FromHtml("#9fd8ff"),
-        Look.Void => Color.FromHtml("#ffc0f0"),
+        Look.Pod => Color.FromHtml("#7dff8a"),
+        Look.Mine => Color.FromHtml("#ff5040"),
+        Look.Flak => Color.FromHtml("#9fd8ff"),
+        Look.Needle => Color.FromHtml("#ffc0f0"),
         _ => Colors.White,
     };
 }

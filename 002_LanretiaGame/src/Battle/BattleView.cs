@@ -173,7 +173,7 @@ public partial class BattleView : Node2D
         int myTeam = MyTeam;
         // While any non-spectating enemy exists, teammates are skipped below. With no enemies, the
         // nearest teammate is framed instead.
-        bool anyEnemyShip = s.Players.Any(q => q.Team != myTeam && q.Status != PlayerStatus.Spec);
+        bool anyEnemyShip = s.Players.Any(q => q.Team != myTeam && q.Status != PlayerStatus.Out);
         foreach (var p in s.Players)
         {
             if (me != null && p.Idx == me.Idx) continue;
@@ -241,7 +241,7 @@ public partial class BattleView : Node2D
             // this frame's elements.
             if (p.ShipId != 0 && ShipsById.TryGetValue(p.ShipId, out var ship))
                 return (new Vector2((ship.X + ship.Vx * Alpha) / 32f, (ship.Y + ship.Vy * Alpha) / 32f), ship.Cloaked, p.Team);
-            if (p.Status == PlayerStatus.Warping && p.Warp != null)
+            if (p.Status == PlayerStatus.Warp && p.Warp != null)
                 return (new Vector2(p.Warp.X / 32f, p.Warp.Y / 32f), false, p.Team);
             return null;
         }
@@ -261,7 +261,7 @@ public partial class BattleView : Node2D
                     if (!_shipViews.TryGetValue(e.Id, out var sv)) { sv = new ShipView { V = this }; _shipLayer.AddChild(sv); _shipViews[e.Id] = sv; }
                     sv.Sync(e);
                     break;
-                case Kind.Rock:
+                case Kind.Asteroid:
                     seenRocks.Add(e.Id);
                     if (!_rockViews.TryGetValue(e.Id, out var rv)) { rv = new RockView(); _rockLayer.AddChild(rv); _rockViews[e.Id] = rv; }
                     rv.Sync(this, e);
@@ -310,7 +310,7 @@ public partial class BattleView : Node2D
                 case Ev.Ion:
                     Add(new Particle { Kind = PKind.Ion, Pos = at, Life = 0.5f, Max = 0.5f, Size = 2 });
                     break;
-                case Ev.Weapon:
+                case Ev.Blast:
                 {
                     // Size is raised to at least 1, so ring, spark and volume scaling never use
                     // zero or negative sizes.
@@ -324,7 +324,7 @@ public partial class BattleView : Node2D
                     Sparks(at, 4 + ev.Dmg * 2, Palette.Player(ev.P), 140, 0.35f);
                     sound = "hit";
                     break;
-                case Ev.Death:
+                case Ev.Boom:
                 {
                     var color = Palette.Player(ev.P);
                     Ring(at, 10, 420, 0.9f, Color.FromHtml("#ffe0a0"), 5);
@@ -350,11 +350,11 @@ public partial class BattleView : Node2D
                     sound = "boom";
                     break;
                 }
-                case Ev.RockBreak:
+                case Ev.Rubble:
                     Sparks(at, 10, Color.FromHtml("#b09878"), 120, 0.8f, 2.5f);
                     sound = "blast"; vol = 0.5f;
                     break;
-                case Ev.Burst:
+                case Ev.Wave:
                     Ring(at, 20, ev.R, 0.4f, Color.FromHtml("#7ff8ff"), 4);
                     Ring(at, 10, ev.R * 0.7f, 0.3f, Colors.White, 2);
                     sound = "wave";
@@ -404,7 +404,7 @@ public partial class BattleView : Node2D
                     Sparks(at, 6, Colors.White, 90, 0.25f, 1.5f);
                     sound = "bump"; vol = 0.6f;
                     break;
-                case Ev.GotItem:
+                case Ev.Snd:
                     sound = ev.Name;
                     break;
                 case Ev.Kill:

@@ -59,7 +59,7 @@ public partial class Hud : Control
 		ulong now = Time.GetTicksMsec();
 		// Entries older than 6000 ms are dropped here, so the fade below never sees a negative
 		// remaining time.
-		V.Feed.RemoveAll(f => now - f.t > 6000);
+		V.Feed.RemoveAll(f => now - f.At > 6000);
 		float fy = 22;
 		foreach (var (t, sys) in V.Feed)
 		{
@@ -97,9 +97,9 @@ public partial class Hud : Control
 
 		string status = p.Status switch
 		{
-			PlayerStatus.Eliminated => "ELIMINATED",
-			PlayerStatus.Choosing => "choosing ship…",
-			PlayerStatus.Warping => (def?.Name ?? "") + " warping in",
+			PlayerStatus.Out => "ELIMINATED",
+			PlayerStatus.Choose => "choosing ship…",
+			PlayerStatus.Warp => (def?.Name ?? "") + " warping in",
 			_ => (e?.Exploding == true ? (def?.Name ?? "") + " destroyed" : def != null ? def.Name + " · " + def.Cls : ""),
 		};
 		Color statusC = new(158 / 255f, 176 / 255f, 210 / 255f);

@@ -5,19 +5,14 @@ using Lanretia.Game.Art;
 namespace Lanretia.Game.Battle;
 
 /// <summary>
-/// Kind decides which of the fields below are read when drawing.
-/// </summary>
-public enum PKind { Dot, Ring, Beam, Orb, Trace, HullFragment, Missile }
-
-/// <summary>
-/// Cosmetic only.
+/// Cosmetic only. Kind (PKind.cs) decides which of the fields below are read when drawing.
 /// </summary>
 public sealed class Particle
 {
 	public PKind Kind;
 	public Vector2 Pos;
 	public Vector2 Vel;
-	public Vector2 To;        // Beam/Trace endpoint
+	public Vector2 To;        // Line endpoint
 	public Color Color = Colors.White;
 	/// <summary>
 	/// Life counts down from Max, so Life / Max gives the remaining fraction.
@@ -27,14 +22,14 @@ public sealed class Particle
 	public float Size;
 	public float Drag;
 	public float R0, R1;      // ring radii
-	public float Width;       // beam width
-	public float Len;         // trace length
+	public float Width;       // ring width
+	public float Len;         // debris length
 	public float Rot;
 	public float Spin;
 	/// <summary>
-	/// Id of the element a missile heads for.
+	/// Id of the ship a Seek particle heads for.
 	/// </summary>
-	public int Target;        // element id for Missile
+	public int Target;        // element id for Seek
 
 	public Particle() { }
 }

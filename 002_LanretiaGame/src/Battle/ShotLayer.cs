@@ -16,10 +16,10 @@ public partial class ShotLayer : Node2D
     {
         var s = V.S;
         foreach (var p in s.Players)
-            if (p.Status == PlayerStatus.WarpingOut && p.Warp != null) DrawWarp(p);
+            if (p.Status == PlayerStatus.Warp && p.Warp != null) DrawWarp(p);
         foreach (var e in s.Elements)
         {
-            if (e.K == Kind.Projectile) DrawProjectile(e);
+            if (e.K == Kind.Proj) DrawProjectile(e);
             else if (e.K == Kind.Laser) DrawLaser(e);
         }
     }
@@ -56,9 +56,9 @@ public partial class ShotLayer : Node2D
         var d = new Vector2(MathF.Cos(ang), MathF.Sin(ang));
         switch (e.Look)
         {
-            case Look.Bullet: case Look.SpaceMine:
+            case Look.Bolt: case Look.Lance:
             {
-                bool mine = e.Look == Look.SpaceMine;
+                bool mine = e.Look == Look.Lance;
                 float len = (mine ? 14 : 6) * 4;
                 // Each size is the larger of a scaled world size and a fixed pixel floor, which
                 // keeps shots visible when zoomed out.
@@ -66,17 +66,17 @@ public partial class ShotLayer : Node2D
                 DrawLine(pos - d * len * 0.8f, pos, col, Math.Max(V.Scr(1f), 4f * (mine ? 1f : 0.7f)), true);
                 break;
             }
-            case Look.Bomb:
+            case Look.Shell:
             {
                 float r = Math.Max(V.Scr(2.5f), 18f);
                 Glow.Draw(this, pos, r * 1.8f, new Color(1f, 0.55f, 0.2f, 0.9f));
                 Glow.Draw(this, pos, r * 0.8f, new Color(1f, 0.97f, 0.88f, 1f));
                 break;
             }
-            case Look.MineL2: case Look.MineL34:
+            case Look.Flak: case Look.Pellet:
                 DrawCircle(pos, Math.Max(V.Scr(1.2f), 5.6f), col);
                 break;
-            case Look.Burst:
+            case Look.Missile:
             {
                 float fa = e.Facing * MathF.PI / 8f;
                 float m = Math.Max(V.Scr(0.5f), 3.6f);
@@ -88,7 +88,7 @@ public partial class ShotLayer : Node2D
                     Palette.Shade(pc, 0.5f));
                 break;
             }
-            case Look.Bee:
+            case Look.Drone:
             {
                 float fa = e.Facing * MathF.PI / 8f;
                 float m = Math.Max(V.Scr(0.6f), 4f);
@@ -100,14 +100,14 @@ public partial class ShotLayer : Node2D
                 DrawCircle(pos, V.Scr(1f), ((int)(V.Time * 6) % 2 == 1) ? Colors.White : pc);
                 break;
             }
-            case Look.Grenade:
+            case Look.Pod:
             {
                 float r = Math.Max(V.Scr(2f), 14f) * (1f + 0.15f * MathF.Sin(V.Time * 18f));
                 Glow.Draw(this, pos, r * 1.6f, new Color(0.35f, 1f, 0.44f, 0.9f));
                 Glow.Draw(this, pos, r * 0.6f, new Color(0.9f, 1f, 0.9f, 1f));
                 break;
             }
-            case Look.ProxBomb:
+            case Look.Mine:
             {
                 // A zero Arm counter counts as armed; the light blinks red only then and is grey
                 // otherwise.
@@ -148,7 +148,7 @@ public partial class ShotLayer : Node2D
             if (Math.Abs(d.Y) > V.S.H / 2f) d.Y -= Math.Sign(d.Y) * V.S.H;
             a1 = a0 + d;
         }
-        if (e.Look == Look.RepairBurst)
+        if (e.Look == Look.Arc)
         {
             DrawLine(a0, a1, new Color(0.47f, 0.7f, 1f, 0.45f), V.Scr(5f), true);
             var v = (a1 - a0).Orthogonal().Normalized();
@@ -165,8 +165,8 @@ public partial class ShotLayer : Node2D
             DrawPolyline(pts.ToArray(), new Color(0.91f, 0.96f, 1f, 1f), V.Scr(1.5f), true);
             return;
         }
-        // Bee beams take the owner's colour, and every other beam takes its look's colour.
-        var col = e.Look == Look.Bee ? Palette.Player(e.Owner) : Palette.LookColor(e.Look);
+        // Drone beams take the owner's colour, and every other beam takes its look's colour.
+        var col = e.Look == Look.Drone ? Palette.Player(e.Owner) : Palette.LookColor(e.Look);
         DrawLine(a0, a1, new Color(col, 0.5f), V.Scr(3.5f), true);
         DrawLine(a0, a1, Colors.White, V.Scr(1f), true);
     }

@@ -70,7 +70,7 @@ public sealed class PracticeHost
 
     public PracticeHost()
     {
-        Session = new("Practice", 4, Send, practice: true);
+        Session = new("Practice", 4, Send, hostOwnsRoom: true);
         Local = new(this);
     }
 

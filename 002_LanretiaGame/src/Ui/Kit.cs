@@ -23,6 +23,7 @@ public static class Kit
 
     public static readonly Font Mono = new SystemFont { FontNames = new[] { "Consolas", "Cascadia Mono", "Courier New" } };
     public static readonly Font Sans = new SystemFont { FontNames = new[] { "Segoe UI", "Roboto", "Arial" } };
+    public static readonly Font SansBold = new SystemFont { FontNames = new[] { "Segoe UI", "Roboto", "Arial" }, FontWeight = 700 };
 
     static StyleBoxFlat Box(Color bg, Color border, int radius = 6, int borderW = 1, int pad = 8)
     {
@@ -91,12 +92,13 @@ public static class Kit
         return t;
     }
 
-    public static Label Label(string text, int size = 15, Color? color = null, bool mono = false)
+    public static Label Label(string text, int size = 15, Color? color = null, bool mono = false, bool bold = false)
     {
         var l = new Label { Text = text };
         l.AddThemeFontSizeOverride("font_size", size);
         if (color != null) l.AddThemeColorOverride("font_color", color.Value);
         if (mono) l.AddThemeFontOverride("font", Mono);
+        if (bold) l.AddThemeFontOverride("font", SansBold);
         return l;
     }
 
