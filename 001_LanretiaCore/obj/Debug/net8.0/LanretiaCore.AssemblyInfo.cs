@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+c1d22545ee7bc06e74da07de5529a0e00c6e0142")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8e050d6641437e3ef62aa3bef068eeccfe2fc64e")]
 [assembly: System.Reflection.AssemblyProductAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
