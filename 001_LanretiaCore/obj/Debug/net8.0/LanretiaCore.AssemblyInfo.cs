@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d3924a689c190c03c982f0b20be399646a3efed8")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+c1a2dae4ead52e0366755d6f9d7e991422897d45")]
 [assembly: System.Reflection.AssemblyProductAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
