@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+c1a2dae4ead52e0366755d6f9d7e991422897d45")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3acc943c73c2eaf928ad0da67afdd0f7b9e22fae")]
 [assembly: System.Reflection.AssemblyProductAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
