@@ -134,7 +134,7 @@ public partial class RoomScreen : Control
         var cfg = room.Settings;
         Setting("Mode", new[] { "Free-for-all", "Teams" }, teams ? 1 : 0, (s, n) => s.Mode = n == 1 ? "teams" : "ffa");
         Setting("Budget", Rules.BudgetOptions.Select(b => b + " points"), Array.IndexOf(Rules.BudgetOptions, cfg.Budget), (s, n) => s.Budget = Rules.BudgetOptions[n]);
-        Setting("Fleet size", Rules.MaxFleetOptions.Select(n => n + " ships"), Array.IndexOf(Rules.MaxFleetOptions, cfg.MaxFleet), (s, n) => s.MaxFleet = Rules.MaxFleetOptions[n]);
+        Setting("Fleet size", Rules.MaxFleetOptions.Select(n => n == 1 ? "1 ship" : n + " ships"), Array.IndexOf(Rules.MaxFleetOptions, cfg.MaxFleet), (s, n) => s.MaxFleet = Rules.MaxFleetOptions[n]);
         Setting("Asteroids", Rules.AsteroidOptions.Select(n => n.ToString()), Array.IndexOf(Rules.AsteroidOptions, cfg.Asteroids), (s, n) => s.Asteroids = Rules.AsteroidOptions[n]);
         Setting("Arena", Rules.ArenaOptions.Select(a => a.L), Array.FindIndex(Rules.ArenaOptions, a => a.V == cfg.Arena), (s, n) => s.Arena = Rules.ArenaOptions[n].V);
         Setting("Planet", new[] { "Off", "On" }, cfg.Planet ? 1 : 0, (s, n) => s.Planet = n == 1);
