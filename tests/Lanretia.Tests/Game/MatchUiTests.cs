@@ -1,4 +1,5 @@
 using Godot;
+using Lanretia.Core;
 using Lanretia.Core.Sim;
 using Lanretia.Game.Audio;
 using Lanretia.Game.Battle;
@@ -13,9 +14,9 @@ public class MatchUiTests
     internal static Pilot Match(int[] ships, int budgetOption, int sizeOption, int hardBots)
     {
         var p = PracticeTests.Practice();
-        PracticeTests.Budget(p, budgetOption, "points");
+        PracticeTests.Budget(p, budgetOption, $"/ {Rules.BudgetOptions[budgetOption]} points");
         p.Choose(p.Options("1 ship")[0], sizeOption);
-        p.Step();
+        Assert.True(p.Until(() => p.Showing($"/ {Rules.MaxFleetOptions[sizeOption]} ships")));
         while (p.Buttons("Remove").Count > 0) { p.Buttons("Remove")[0].EmitSignal("pressed"); p.Step(); }
         foreach (int s in ships) { p.Buttons("Add")[s].EmitSignal("pressed"); p.Step(); }
         p.Choose(p.Options("easy").Single(), 2);
@@ -96,7 +97,7 @@ public class MatchUiTests
         Assert.True(p.One<HomeScreen>().Visible);
         Assert.Empty(p.All<BattleView>());
 
-        var next = new Pilot(p.UserDir);
+        var next = Pilot.Again(p.UserDir);
         next.Step();
         Assert.Equal(0.3, next.One<HSlider>().Value, 3);
         Assert.True(next.All<CheckBox>().Single(c => c.Text == "Stepped zoom").ButtonPressed);

@@ -14,7 +14,7 @@ internal sealed class Pilot
     public readonly Main Main;
     public readonly string UserDir;
 
-    public Pilot(string? userDir = null, params string[] args)
+    private Pilot(string? userDir, string[] args)
     {
         UserDir = userDir ?? Directory.CreateTempSubdirectory("starfray-").FullName;
         Environment.SetEnvironmentVariable("GODOT_USER_DIR", UserDir);
@@ -25,6 +25,9 @@ internal sealed class Pilot
     }
 
     public Pilot(params string[] args) : this(null, args) { }
+
+    /// <summary>A new start of the game on the same user:// folder.</summary>
+    public static Pilot Again(string userDir) => new(userDir, []);
 
     /// <summary>One frame; true once the game asked to quit.</summary>
     public bool Step(double dt = 1 / 60.0) => Tree._Process(dt);
