@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+824e18a0844db086935734189866f107985e0de2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+af0d20af02f970afb9668dba1d9067478fd26efc")]
 [assembly: System.Reflection.AssemblyProductAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LanretiaCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
