@@ -94,7 +94,7 @@ public partial class RoomScreen : Control
         if (room.LastResults is { } last)
         {
             string won = last.Winner < 0 ? "ended in a draw"
-                : teams || last.Mode == "teams" ? $"won by team {Rules.TeamNames[last.Winner]}"
+                : last.Mode == "teams" ? $"won by team {Rules.TeamNames[last.Winner]}"
                 : $"won by {last.Players[last.Winner].Name}";
             _header.AddChild(Kit.Label("Last match " + won + ".", 14, Kit.Gold));
         }
@@ -200,13 +200,14 @@ public partial class RoomScreen : Control
     /// <summary>A fleet the room's rules would cut is refused here, with the reason.</summary>
     private void TryFleet(string[] fleet)
     {
+        Click?.Invoke();
         if (_room == null) return;
         var cfg = _room.Settings;
         if (fleet.Length > cfg.MaxFleet) { Toast?.Invoke($"The fleet is full: this room allows {cfg.MaxFleet} ships."); return; }
         int cost = Ships.FleetCost(fleet);
         if (cost > cfg.Budget) { Toast?.Invoke($"Over budget: {cost} of {cfg.Budget} points."); return; }
         _myFleet = fleet;
-        Act(new Msg("fleet") { Ships = fleet });
+        Send?.Invoke(new Msg("fleet") { Ships = fleet });
         FleetChanged?.Invoke(fleet);
     }
 
