@@ -28,8 +28,7 @@ public partial class AudioStreamPlayer2D : Node2D
     public float MaxDistance { get; set; } = 2000f;
     public float Attenuation { get; set; } = 1f;
     public float PanningStrength { get; set; } = 1f;
-    public bool Playing { get; private set; }
-    public void Play(float fromPosition = 0f) => Playing = Stream != null;
+    public void Play(float fromPosition = 0f) { }
 }
 
 public static class AudioServer

@@ -25,7 +25,6 @@ public partial class Control : CanvasItem
     [Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
 
     private Vector2 _span;
-    private Vector2? _size;
     private readonly Dictionary<string, object> _overrides = [];
 
     public Vector2 Position { get; set; }
@@ -41,14 +40,11 @@ public partial class Control : CanvasItem
     {
         get
         {
-            if (_size is { } set) return set;
             var window = Tree?.WindowSize ?? new Vector2I(1280, 720);
             return new(Math.Max(CustomMinimumSize.X, _span.X * window.X), Math.Max(CustomMinimumSize.Y, _span.Y * window.Y));
         }
-        set => _size = value;
     }
 
-    public event Action? FocusEntered;
     public event Action? FocusExited;
 
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
@@ -71,7 +67,6 @@ public partial class Control : CanvasItem
         if (FocusMode == FocusModeEnum.None || Tree == null || HasFocus()) return;
         Tree.Focus?.ReleaseFocus();
         Tree.Focus = this;
-        FocusEntered?.Invoke();
     }
 
     public void ReleaseFocus()
@@ -83,12 +78,9 @@ public partial class Control : CanvasItem
 
     internal override bool OnSignal(string signal, Variant[] args)
     {
-        switch (signal)
-        {
-            case "focus_entered": FocusEntered?.Invoke(); return true;
-            case "focus_exited": FocusExited?.Invoke(); return true;
-        }
-        return false;
+        if (signal != "focus_exited") return false;
+        FocusExited?.Invoke();
+        return true;
     }
 }
 
@@ -191,7 +183,6 @@ public partial class OptionButton : Button
         if (Selected < 0) Selected = 0;
     }
 
-    public int ItemCount => _items.Count;
     public string GetItemText(int idx) => _items[idx];
 
     internal override bool OnSignal(string signal, Variant[] args)

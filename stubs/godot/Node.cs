@@ -9,7 +9,6 @@ public partial class GodotObject : IDisposable
 {
     internal bool Freed;
 
-    public static bool IsInstanceValid(GodotObject? instance) => instance != null && !instance.Freed;
     public virtual void _Notification(int what) { }
 
     /// <summary>Raises the C# event behind a signal, as the engine does for the signal's name.</summary>
@@ -67,7 +66,6 @@ public partial class Node : GodotObject
     }
 
     public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? _children.Count + idx : idx];
-    public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx);
     public int GetChildCount(bool includeInternal = false) => _children.Count;
     public Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
     public Node GetParent() => _parent!;
@@ -82,7 +80,6 @@ public partial class Node : GodotObject
     public bool IsInsideTree() => Tree != null;
     public Viewport GetViewport() => GetTree().Root;
     public double GetProcessDeltaTime() => Tree?.Delta ?? 0;
-    public bool IsQueuedForDeletion() => _queued;
 
     public void QueueFree()
     {
@@ -208,9 +205,8 @@ public partial class SceneTree : GodotObject
 
 public partial class Viewport : Node
 {
-    private bool _handled;
-    public void SetInputAsHandled() => _handled = true;
-    public bool IsInputHandled() => _handled;
+    /// <summary>Key events reach only the node they are handed to here, so there is nothing to stop.</summary>
+    public void SetInputAsHandled() { }
     public Rect2 GetVisibleRect() => new(0, 0, Tree?.WindowSize.X ?? 1280, Tree?.WindowSize.Y ?? 720);
     public ViewportTexture GetTexture() => new(this);
 }

@@ -97,8 +97,6 @@ public partial class Image : Resource
 {
     private readonly int _width, _height;
     internal Image(int width, int height) { _width = width; _height = height; }
-    public int GetWidth() => _width;
-    public int GetHeight() => _height;
 
     /// <summary>Writes the image as an 8-bit RGBA PNG.</summary>
     public Error SavePng(string path)
