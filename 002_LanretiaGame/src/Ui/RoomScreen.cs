@@ -83,17 +83,21 @@ public partial class RoomScreen : Control
 
         // ---- header
         Kit.Clear(_header);
-        var title = Kit.HBox(10, Kit.Label(room.Name, 28, Kit.Text, bold: true), Kit.Tag("CODE " + room.Code, Kit.Accent));
+        var title = Kit.HBox(10, Kit.Label(room.Name, 28, Kit.Text, bold: true));
+        // A practice room has no code, so there is nothing to show or share.
+        bool coded = room.Code.Length > 0;
+        if (coded) title.AddChild(Kit.Tag("CODE " + room.Code, Kit.Accent));
         if (room.IsPublic) title.AddChild(Kit.Tag("PUBLIC", Kit.Good));
         if (room.HasPassword) title.AddChild(Kit.Tag("PASSWORD", Kit.Gold));
         title.AddChild(Kit.Spacer(expand: true));
         title.AddChild(Kit.Label(subtitle, 13, Kit.Muted));
         title.AddChild(Kit.Button("Leave", () => { Click?.Invoke(); Leave?.Invoke(); }));
         _header.AddChild(title);
-        _header.AddChild(Kit.Label($"Share the code {room.Code}{(room.HasPassword ? " and the password" : "")} to bring friends in · {room.Slots.Length}/{room.MaxPlayers} pilots", 13, Kit.Muted));
+        _header.AddChild(Kit.Label((coded ? $"Share the code {room.Code}{(room.HasPassword ? " and the password" : "")} to bring friends in · " : "")
+            + $"{room.Slots.Length}/{room.MaxPlayers} pilots", 13, Kit.Muted));
         if (room.LastResults is { } last)
         {
-            string won = last.Winner < 0 ? "ended in a draw"
+            string won = last.Aborted ? "was ended early" : last.Winner < 0 ? "ended in a draw"
                 : last.Mode == "teams" ? $"won by team {Rules.TeamNames[last.Winner]}"
                 : $"won by {last.Players[last.Winner].Name}";
             _header.AddChild(Kit.Label("Last match " + won + ".", 14, Kit.Gold));

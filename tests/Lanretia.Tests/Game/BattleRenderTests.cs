@@ -18,21 +18,35 @@ public class BattleRenderTests
         Input.ActionPress(Controls.Special);
         var ui = p.One<GameUi>();
         var looks = new HashSet<Look>();
+        var all = Enum.GetValues<Look>().Except([Look.None, Look.Laser]).ToHashSet();
         double choosing = 0;
-        for (double t = 0; t < 1200 && !ui.ResultsOpen; t += 0.05)
+        for (int round = 0; round < 3 && !(ui.ResultsOpen && looks.IsSupersetOf(all)); round++)
         {
-            p.Step(0.05);
-            var battle = p.All<BattleView>().SingleOrDefault();
-            if (battle == null) continue;
-            foreach (var e in battle.S.Elements) if (e.K is Kind.Proj or Kind.Laser) looks.Add(e.Look);
-            var pick = p.Shown<Button>().FirstOrDefault(b => !b.Disabled && char.IsDigit(b.Text[0]) && b.Text.Contains(" · "));
-            choosing = pick == null ? 0 : choosing + 0.05;
-            if (choosing > 1) pick!.EmitSignal("pressed");
+            if (round > 0)
+            {
+                // The seed is random: a match may end before my last ships launch, or never end when
+                // two ships can't catch each other (the rules have no time limit). Then play another.
+                if (!ui.ResultsOpen) { p.Key(Key.Escape); p.Press("End match"); Assert.True(p.Until(() => ui.ResultsOpen)); }
+                p.Press("Continue");
+                p.Step();
+                p.Press("Start match");
+                Assert.True(p.Until(() => p.All<BattleView>().Any() && !ui.ResultsOpen));
+            }
+            for (double t = 0; t < 1200 && !ui.ResultsOpen; t += 0.05)
+            {
+                p.Step(0.05);
+                var battle = p.All<BattleView>().SingleOrDefault();
+                if (battle == null) continue;
+                foreach (var e in battle.S.Elements) if (e.K is Kind.Proj or Kind.Laser) looks.Add(e.Look);
+                var pick = p.Shown<Button>().FirstOrDefault(b => !b.Disabled && char.IsDigit(b.Text[0]) && b.Text.Contains(" · "));
+                choosing = pick == null ? 0 : choosing + 0.05;
+                if (choosing > 1) pick!.EmitSignal("pressed");
+            }
         }
         Input.ActionRelease(Controls.Fire);
         Input.ActionRelease(Controls.Special);
         Assert.True(ui.ResultsOpen);
-        Assert.Superset(Enum.GetValues<Look>().Except([Look.None, Look.Laser]).ToHashSet(), looks);
+        Assert.Superset(all, looks);
         Assert.All(p.One<BattleView>().Feed, f => Assert.NotEmpty(f.Parts));
     }
 }

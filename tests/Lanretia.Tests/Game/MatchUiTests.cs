@@ -89,6 +89,7 @@ public class MatchUiTests
         Assert.False(ui.MenuOpen);                         // no menu over the results
         p.Press("Continue");
         p.Step();
+        Assert.True(p.Showing("Last match was ended early."));
         p.Press("Start match");
         Assert.True(p.Until(() => p.All<BattleView>().Any() && !ui.ResultsOpen));
         p.Key(Key.Escape);

@@ -39,6 +39,8 @@ public class RoomScreenTests
     public void Room_requests_reach_the_practice_session_and_come_back_in_the_next_view()
     {
         var p = PracticeTests.Practice("Ace");
+        // No code to share in practice: no code tag, only the pilot count.
+        Assert.True(p.Shown<Label>().Any(l => l.Text == "2/4 pilots") && !p.Shown<Button>().Any(b => b.Text.StartsWith("CODE")));
         // Teams: my tag switches my team, the host switches the bot's.
         p.Choose(p.Options("Free-for-all")[0], 1);
         Assert.True(p.Until(() => p.Buttons("RED").Count == 1));
