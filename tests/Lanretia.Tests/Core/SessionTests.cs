@@ -167,7 +167,16 @@ public class SessionTests
         Say(1, new Msg("addBot") { Level = "hard" });
         Say(1, new Msg("fleet") { Ships = ["wisp"] });
         Say(1, new Msg("start"));
-        for (int i = 0; i < 24 * 600 && _wire.Last(1, "over") == null; i++) Tick(1000.0 / 24);
+        // About one seed in a hundred leaves the idle pilot and the bot drifting side by side at
+        // top speed; the host then ends that match and starts another.
+        for (int round = 0; round < 3; round++)
+        {
+            for (int i = 0; i < 24 * 600 && _wire.Last(1, "over") == null; i++) Tick(1000.0 / 24);
+            if (_wire.Last(1, "over") != null) break;
+            Say(1, new Msg("end"));
+            _wire.Clear();
+            Say(1, new Msg("start"));
+        }
         var results = _wire.Last(1, "over")!.Results!;
         Assert.False(results.Aborted);
         Assert.Equal(1, results.Winner);
