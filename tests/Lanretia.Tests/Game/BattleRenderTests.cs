@@ -22,16 +22,8 @@ public class BattleRenderTests
         double choosing = 0;
         for (int round = 0; round < 3 && !(ui.ResultsOpen && looks.IsSupersetOf(all)); round++)
         {
-            if (round > 0)
-            {
-                // The seed is random: a match may end before my last ships launch, or never end when
-                // two ships can't catch each other (the rules have no time limit). Then play another.
-                if (!ui.ResultsOpen) { p.Key(Key.Escape); p.Press("End match"); Assert.True(p.Until(() => ui.ResultsOpen)); }
-                p.Press("Continue");
-                p.Step();
-                p.Press("Start match");
-                Assert.True(p.Until(() => p.All<BattleView>().Any() && !ui.ResultsOpen));
-            }
+            // A match may end before my last ships launch, or never end. Then play another.
+            if (round > 0) MatchUiTests.Replay(p);
             for (double t = 0; t < 1200 && !ui.ResultsOpen; t += 0.05)
             {
                 p.Step(0.05);

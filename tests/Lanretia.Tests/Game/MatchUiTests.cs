@@ -28,25 +28,45 @@ public class MatchUiTests
 
     private static Player Me(Pilot p) => p.One<BattleView>().S.Players[0];
 
+    /// <summary>
+    /// The host ends the match if it still runs, and starts another. Seeds and bot fleets are random: bots may
+    /// finish each other first, or never catch an idle ship (the rules have no time limit).
+    /// </summary>
+    internal static void Replay(Pilot p)
+    {
+        var ui = p.One<GameUi>();
+        if (!ui.ResultsOpen) { p.Key(Key.Escape); p.Press("End match"); Assert.True(p.Until(() => ui.ResultsOpen)); }
+        p.Press("Continue");
+        p.Step();
+        p.Press("Start match");
+        Assert.True(p.Until(() => p.All<BattleView>().Any() && !ui.ResultsOpen));
+    }
+
     [Fact]
     public void After_a_lost_ship_the_picker_takes_a_button_or_a_number_key()
     {
         var p = Match([7, 7, 7], 2, 2, 2);                 // three wisps against three bots
         var ui = p.One<GameUi>();
-        Assert.True(p.Until(() => p.Shown<Button>().Any(b => b.Text == "2 · Wisp"), 300, 0.05));
-        Assert.True(p.Button("1 · Wisp").Disabled);
-        Assert.True(p.Showing("Launching automatically in"));
-        p.Until(() => false, 1);                           // a pilot's moment to look (a pick the host sees before its own
-                                                            // state reaches Choose is spent on nothing)
-        p.Press("2 · Wisp");
-        Assert.True(p.Until(() => Me(p).Status != PlayerStatus.Choose, 2));
-        Assert.Equal([true, true, false], Me(p).Used);
+        for (int round = 0; round < 3; round++)
+        {
+            if (round > 0) Replay(p);
+            if (!p.Until(() => p.Shown<Button>().Any(b => b.Text == "2 · Wisp"), 300, 0.05)) continue;
+            Assert.True(p.Button("1 · Wisp").Disabled);
+            Assert.True(p.Showing("Launching automatically in"));
+            p.Until(() => false, 1);                       // a pilot's moment to look (a pick the host sees before its
+                                                            // own state reaches Choose is spent on nothing)
+            p.Press("2 · Wisp");
+            Assert.True(p.Until(() => Me(p).Status != PlayerStatus.Choose, 2));
+            Assert.Equal([true, true, false], Me(p).Used);
 
-        Assert.True(p.Until(() => Me(p).Status == PlayerStatus.Choose && p.Shown<Button>().Any(b => b.Text == "3 · Wisp"), 300, 0.05));
-        Assert.False(ui.PickNumber(2));                    // slot 2 is used
-        p.Until(() => false, 1);
-        p.Key(Key.Key3);
-        Assert.True(p.Until(() => Me(p).Used[2], 2));
+            if (!p.Until(() => Me(p).Status == PlayerStatus.Choose && p.Shown<Button>().Any(b => b.Text == "3 · Wisp"), 300, 0.05)) continue;
+            Assert.False(ui.PickNumber(2));                // slot 2 is used
+            p.Until(() => false, 1);
+            p.Key(Key.Key3);
+            Assert.True(p.Until(() => Me(p).Used[2], 2));
+            return;
+        }
+        Assert.Fail("No two ships lost in three matches.");
     }
 
     [Fact]
