@@ -13,7 +13,8 @@ public class BattleRenderTests
     public void A_whole_match_with_every_ships_weapon_and_special_draws_without_an_error()
     {
         // All eight ships (budget 200, fleet size 8) against three bots, fire and special held.
-        var p = MatchUiTests.Match([0, 1, 2, 3, 4, 5, 6, 7], 6, 6, 2);
+        int[] fleet = [0, 1, 2, 3, 4, 5, 6, 7];
+        var p = MatchUiTests.Match(fleet, 6, 6, 2);
         Input.ActionPress(Controls.Fire);
         Input.ActionPress(Controls.Special);
         var ui = p.One<GameUi>();
@@ -22,8 +23,8 @@ public class BattleRenderTests
         double choosing = 0;
         for (int round = 0; round < 3 && !(ui.ResultsOpen && looks.IsSupersetOf(all)); round++)
         {
-            // A match may end before my last ships launch, or never end. Then play another.
-            if (round > 0) MatchUiTests.Replay(p);
+            // A match may end before my last ships launch, or never end. Then play another, last ships first.
+            if (round > 0) { Array.Reverse(fleet); MatchUiTests.Replay(p, fleet); }
             for (double t = 0; t < 1200 && !ui.ResultsOpen; t += 0.05)
             {
                 p.Step(0.05);

@@ -17,8 +17,7 @@ public class MatchUiTests
         PracticeTests.Budget(p, budgetOption, $"/ {Rules.BudgetOptions[budgetOption]} points");
         p.Choose(p.Options("1 ship")[0], sizeOption);
         Assert.True(p.Until(() => p.Showing($"/ {Rules.MaxFleetOptions[sizeOption]} ships")));
-        while (p.Buttons("Remove").Count > 0) { p.Buttons("Remove")[0].EmitSignal("pressed"); p.Step(); }
-        foreach (int s in ships) { p.Buttons("Add")[s].EmitSignal("pressed"); p.Step(); }
+        Fleet(p, ships);
         p.Choose(p.Options("easy").Single(), 2);
         for (int i = 0; i < hardBots; i++) { p.Press("Add bot"); p.Step(); }
         p.Press("Start match");
@@ -26,18 +25,25 @@ public class MatchUiTests
         return p;
     }
 
+    private static void Fleet(Pilot p, int[] ships)
+    {
+        while (p.Buttons("Remove").Count > 0) { p.Buttons("Remove")[0].EmitSignal("pressed"); p.Step(); }
+        foreach (int s in ships) { p.Buttons("Add")[s].EmitSignal("pressed"); p.Step(); }
+    }
+
     private static Player Me(Pilot p) => p.One<BattleView>().S.Players[0];
 
     /// <summary>
-    /// The host ends the match if it still runs, and starts another. Seeds and bot fleets are random: bots may
-    /// finish each other first, or never catch an idle ship (the rules have no time limit).
+    /// The host ends the match if it still runs, and starts another, with a new fleet if one is given. Seeds and bot
+    /// fleets are random: bots may finish each other first, or never catch an idle ship (the rules have no time limit).
     /// </summary>
-    internal static void Replay(Pilot p)
+    internal static void Replay(Pilot p, int[]? fleet = null)
     {
         var ui = p.One<GameUi>();
         if (!ui.ResultsOpen) { p.Key(Key.Escape); p.Press("End match"); Assert.True(p.Until(() => ui.ResultsOpen)); }
         p.Press("Continue");
         p.Step();
+        if (fleet != null) Fleet(p, fleet);
         p.Press("Start match");
         Assert.True(p.Until(() => p.All<BattleView>().Any() && !ui.ResultsOpen));
     }
