@@ -110,6 +110,9 @@ public partial class Main : Node
             _online?.Close();
             _online = null;
             EnsureOnline();
+            // A create or join still waiting for the socket goes out on the new one, so its
+            // replies are this mode's.
+            if (_pendingOnline != null) _conn = _online;
         };
 
         _roomUi = new RoomScreen();
@@ -670,7 +673,7 @@ public partial class Main : Node
         }
 
         // Clearing the flags lets the next round ready and start again.
-        if (_resultsShown && DevHas("again")) { BackToRoom(); _devStarted = _devReadied = false; }
+        if (_resultsShown && DevHas("again")) { _resultsShown = false; BackToRoom(); _devStarted = _devReadied = false; }
 
         // --- Synthetic play: inject this client's own controls through Godot's global input
         // state, which Controls reads. Only set actions this pass owns; release the rest.

@@ -67,6 +67,9 @@ public sealed class ClientMatch {
         var ins = fr.ToInputs(N);
         for (int i = 0; i < N; i++) _remote[i] = ins[i].Bits;
         Simulation.Step(Confirmed, ins);
+        // A confirmed frame past the last logged one (confirmation outpaced the prediction) logs
+        // its events here, since Step keeps only the latest frame's events.
+        if (fr.F > _lastEventFrame) { _pendingEvents.AddRange(Confirmed.Events); _lastEventFrame = fr.F; }
         // The host attaches a hash only every few frames; any mismatch counts as a desync and asks
         // for a fresh snapshot.
         if (fr.H is { } h && Simulation.Hash(Confirmed) != h) { Desyncs++; RequestResync(nowMs); }
@@ -155,11 +158,7 @@ public sealed class ClientMatch {
             if (f > _lastEventFrame) _pendingEvents.AddRange(s.Events);
         }
         if (p > _lastEventFrame) {
-            // If the confirmed frame advanced past the previous prediction tip
-            // (confirmation outpaced the Update loop), capture the events of
-            // those newly-confirmed frames before resetting the baseline —
-            // otherwise they would be silently dropped.
-            if (C > _lastEventFrame && C >= p) _pendingEvents.AddRange(Confirmed.Events);
+            // Confirmed frames that passed the previous prediction tip were logged in OnFrame.
             _lastEventFrame = p;
         }
         Display = s;

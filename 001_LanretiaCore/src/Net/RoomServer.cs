@@ -152,8 +152,8 @@ public sealed class RoomServer
     {
         if (_rooms.Count >= MaxRooms) { Send(c.Id, new Msg("error") { Error = "The server is full right now. Try again in a bit." }); return; }
         var password = m.Password?.Trim();
-        // An overlong password is cut to 32 characters rather than refused. A joiner who types the
-        // full longer string will not match the stored prefix.
+        // An overlong password is cut to 32 characters rather than refused; Join trims and cuts the
+        // joiner's the same way, so the full longer string still matches.
         if (password?.Length > MaxPasswordLength) password = password[..MaxPasswordLength];
         var title = Rules.CleanName(m.Name, c.Name + "'s room");
         if (title.Length > 24) title = title[..24];
@@ -181,7 +181,9 @@ public sealed class RoomServer
         { c.Fails++; Send(c.Id, new Msg("error") { Error = $"No room with code {code}." }); return; }
         // The password check comes before the in-game and full checks, so a guesser cannot learn a
         // locked room's state without the password.
-        if (room.Password != null && room.Password != m.Password)
+        var password = m.Password?.Trim();
+        if (password?.Length > MaxPasswordLength) password = password[..MaxPasswordLength];
+        if (room.Password != null && room.Password != password)
         { c.Fails++; Send(c.Id, new Msg("error") { Error = string.IsNullOrEmpty(m.Password) ? "That room needs a password." : "Wrong password." }); return; }
         if (room.InGame) { Send(c.Id, new Msg("error") { Error = "That match is already in progress." }); return; }
         if (room.IsFull) { Send(c.Id, new Msg("error") { Error = "That room is full." }); return; }

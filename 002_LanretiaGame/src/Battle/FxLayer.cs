@@ -70,7 +70,7 @@ public partial class FxLayer : Node2D
           DrawLine(c - dir, c + dir, new Color(p.Color, Mathf.Min(1f, t * 2f)), V.Scr(1.5f), true);
           break;
         case PKind.Line:
-          DrawLine(c, c + (p.To - p.Pos), new Color(p.Color, t * 0.8f), V.Scr(3f * t), true);
+          DrawLine(c, V.Place(p.To.X, p.To.Y), new Color(p.Color, t * 0.8f), V.Scr(3f * t), true);
           break;
       }
     }

@@ -86,6 +86,8 @@ public sealed class ServerConnection : Connection
                 _retries = 0;
                 Connected = true;
                 Status = "Connected to server.";
+                // Lagged sends left over from the old socket are dropped, as Put drops them unlagged.
+                _outgoing.Clear();
                 Send(Hello());
             }
             while (_ws.GetAvailablePacketCount() > 0)
@@ -120,7 +122,9 @@ public sealed class ServerConnection : Connection
             // recorded.
             if (nowMs >= _retryAt) { _retryAt = 0; Open(); return; }
         }
-        _lastState = state;
+        // A clean close passes through Closing; Open is kept until Closed, so the drop is still
+        // reported.
+        if (state != WebSocketPeer.State.Closing) _lastState = state;
     }
 
     public override void Close()

@@ -105,8 +105,12 @@ public class OnlineTests : IAsyncLifetime
         var host = await Host(password: "pw");
         var guest = Client("Gil");
         guest.Step();
+        // Pressed while the address can't connect, the join goes out on the address typed next.
+        var address = guest.All<LineEdit>().Single(l => l.Text == _server.WebSocketUrl);
+        guest.Submit(address, "ws://127.0.0.1:9/ws");
         guest.Field("CODE").Text = "ZZZZ";
         guest.Press("Join");
+        guest.Submit(address, _server.WebSocketUrl);
         Assert.True(await Run(() => guest.Showing("No room with code ZZZZ."), 10, guest, host));
         guest.Field("CODE").Text = Code(host);
         guest.Field("Password, if any").Text = "nope";
