@@ -117,6 +117,16 @@ public sealed class RoomServer
         { c.Room = code; room.OnMessage(c.Id, new Msg("hello") { Name = c.Name, Token = c.Token }); }
     }
 
+    /// <summary>
+    /// An overlong password is cut to 32 characters rather than refused. The room's and the
+    /// joiner's pass through here alike, so the full longer string still matches.
+    /// </summary>
+    private static string? CleanPassword(string? password)
+    {
+        password = password?.Trim();
+        return password?.Length > MaxPasswordLength ? password[..MaxPasswordLength] : password;
+    }
+
     private static string RandomToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
     // ---- rooms ----------------------------------------------------------
@@ -151,10 +161,7 @@ public sealed class RoomServer
     private void Create(Conn c, Msg m)
     {
         if (_rooms.Count >= MaxRooms) { Send(c.Id, new Msg("error") { Error = "The server is full right now. Try again in a bit." }); return; }
-        var password = m.Password?.Trim();
-        // An overlong password is cut to 32 characters rather than refused; Join trims and cuts the
-        // joiner's the same way, so the full longer string still matches.
-        if (password?.Length > MaxPasswordLength) password = password[..MaxPasswordLength];
+        var password = CleanPassword(m.Password);
         var title = Rules.CleanName(m.Name, c.Name + "'s room");
         if (title.Length > 24) title = title[..24];
         var code = NewCode();
@@ -181,9 +188,7 @@ public sealed class RoomServer
         { c.Fails++; Send(c.Id, new Msg("error") { Error = $"No room with code {code}." }); return; }
         // The password check comes before the in-game and full checks, so a guesser cannot learn a
         // locked room's state without the password.
-        var password = m.Password?.Trim();
-        if (password?.Length > MaxPasswordLength) password = password[..MaxPasswordLength];
-        if (room.Password != null && room.Password != password)
+        if (room.Password != null && room.Password != CleanPassword(m.Password))
         { c.Fails++; Send(c.Id, new Msg("error") { Error = string.IsNullOrEmpty(m.Password) ? "That room needs a password." : "Wrong password." }); return; }
         if (room.InGame) { Send(c.Id, new Msg("error") { Error = "That match is already in progress." }); return; }
         if (room.IsFull) { Send(c.Id, new Msg("error") { Error = "That room is full." }); return; }
