@@ -1,13 +1,12 @@
 using Godot;
+using Lanretia.Core.Sim;
 
 namespace Lanretia.Game;
 
 /// <summary>
-/// Codifica des input de ship: teclado + manettes + ACCESSIBILITÉ (commandes
-/// simplifiées / presse unique, réglage Fastidious : « un bouton par commande »).
-/// Les actions sont enregistrées PAR CODE (aucune édition du project.godot).
-/// Bitmask reconstruit chaque frame :
-///   bit0 gauche · bit1 droite · bit2 thrust · bit3 feu · bit4 spécial.
+/// Ship input from the keyboard and gamepads. The actions are registered in code (no edits to
+/// project.godot). The bitmask is rebuilt every frame:
+///   bit0 left · bit1 right · bit2 thrust · bit3 fire · bit4 special.
 /// </summary>
 public static class Controls
 {
@@ -17,13 +16,12 @@ public static class Controls
     public const string Fire = "sf_fire";
     public const string Special = "sf_special";
 
-    /// <summary>Actif uniquement en course (Directive 0012).</summary>
+    /// <summary>On only while a match runs.</summary>
     public static bool Enabled { get; set; }
 
     public static void RegisterDefaults()
     {
-        // bits : gauche 1 · droite 2 · thrust 4 · feu 8 · spécial 16
-        // Bumpers = repli (Ouest) : L1/R1 (indices 9/10).
+        // The shoulder buttons L1/R1 (indices 9/10) are second bindings for special and fire.
         Add(Thrust, Key.W, Key.Up, JoyButton.DpadUp, JoyButton.Y, JoyAxis.LeftY, -1, JoyAxis.TriggerRight, 1);
         Add(Left, Key.A, Key.Left, JoyButton.DpadLeft, null, JoyAxis.LeftX, -1);
         Add(Right, Key.D, Key.Right, JoyButton.DpadRight, null, JoyAxis.LeftX, 1);
@@ -53,12 +51,12 @@ public static class Controls
     }
 
     /// <summary>
-    /// The bit values must match the layout in the class summary and stay distinct powers of two
-    /// for the OR in Current().
+    /// The simulation's Buttons flags, which match the layout in the class summary and stay
+    /// distinct powers of two for the OR in Current().
     /// </summary>
     private static readonly (string, int)[] Map =
     {
-        (Thrust, 4), (Left, 1), (Right, 2), (Fire, 8), (Special, 16),
+        (Thrust, Buttons.Thrust), (Left, Buttons.Left), (Right, Buttons.Right), (Fire, Buttons.Weapon), (Special, Buttons.Special),
     };
 
     private static int Current()
@@ -74,32 +72,32 @@ public static class Controls
 
     private static int _latched;
 
-    /// <summary>Appelé à CHAQUE frame physique : capte une pression même très courte.</summary>
+    /// <summary>Called on every frame, so even a very short press is caught.</summary>
     public static void Latch()
     {
         if (Enabled)
             _latched |= Current();
     }
 
-    /// <summary>Lu à chaque tick logique (Sim 60 Hz) : fusionne la pression et le latch,
-    /// puis remet le latch à zéro. Indépendant du framerate d'affichage.</summary>
+    /// <summary>Read on every simulation frame (24 a second): merges the held keys with the latch,
+    /// then clears the latch. Independent of the display frame rate.</summary>
     public static int Sample()
     {
         if (!Enabled)
         {
-            // The latch is cleared outside a race so presses from before the race cannot leak into
+            // The latch is cleared outside a match so presses from before the match cannot leak into
             // the first tick once Enabled turns back on.
             _latched = 0;
             return 0;
         }
         // A press that started and ended between two ticks survives only in the latch, and a key
-        // still held shows up through Current() even if no physics frame latched it.
+        // still held shows up through Current() even if no frame latched it.
         var m = _latched | Current();
         _latched = 0;
         // Holding both steering directions cancels steering: bits 0 and 1 are cleared together, so
         // 7 (left, right, thrust) becomes 4 and thrust, fire and special still pass.
-        if ((m & 1) != 0 && (m & 2) != 0)
-            m &= ~3;
+        if ((m & Buttons.Left) != 0 && (m & Buttons.Right) != 0)
+            m &= ~(Buttons.Left | Buttons.Right);
         return m;
     }
 }
