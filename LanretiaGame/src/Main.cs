@@ -620,7 +620,7 @@ public partial class Main : Node
             }
             // Only a 4-character code is used; until it is readable, for example while the host
             // has not written its file yet, this is tried again every frame.
-            if (code is { Length: 4 })
+            if (code is { Length: RoomServer.CodeLength })
             {
                 _devJoined = true;
                 GoOnline(new Msg("join") { Code = code, Password = Dev("password") });

@@ -9,7 +9,7 @@ public sealed class ClientMatch {
     // Target the local input to arrive (youFrame) at confirmed+TargetMargin.
     const int TargetMargin = 2;
     const int MaxPredict = 40; // never run this many frames beyond confirmed
-    const double FrameMs = 1000.0 / 24;
+    const double FrameMs = Mechanics.FrameMs;
     readonly Action<Msg> _send;
     readonly Func<double> _rttMs;
     readonly Func<int> _sampleInput;

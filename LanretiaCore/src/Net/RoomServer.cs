@@ -166,7 +166,7 @@ public sealed class RoomServer
         if (title.Length > 24) title = title[..24];
         var code = NewCode();
         // The player count comes from V, defaults to 4 and is clamped to the range 1 to 4.
-        var room = new Session(title, Math.Clamp(m.V ?? 4, 1, 4), _send, false)
+        var room = new Session(title, Math.Clamp(m.V ?? Rules.MaxPlayers, 1, Rules.MaxPlayers), _send, false)
         {
             Code = code, IsPublic = m.Public ?? false, Password = string.IsNullOrEmpty(password) ? null : password,
         };

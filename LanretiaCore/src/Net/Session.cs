@@ -60,7 +60,7 @@ public sealed class Session
     {
         Name = name;
         // The room holds between 1 and 4 slots, bots included.
-        MaxPlayers = Math.Clamp(maxPlayers, 1, 4);
+        MaxPlayers = Math.Clamp(maxPlayers, 1, Rules.MaxPlayers);
         _send = send;
         _hostOwnsRoom = hostOwnsRoom;
     }
@@ -437,7 +437,7 @@ public sealed class Session
         while (nowMs >= _nextFrameAt && steps < 8)
         {
             Tick();
-            _nextFrameAt += 1000.0 / 24;
+            _nextFrameAt += Mechanics.FrameMs;
             steps++;
             // Tick may call Finish, which clears _match. The loop must stop here, because the next
             // Tick dereferences _match.

@@ -86,8 +86,8 @@ public static class Behaviors
             if (o.K != Kind.Ship || !o.Solid || !Mechanics.IsEnemy(o, e)) continue;
             // Wrapped deltas are shifted right by 5 to the same scale as Trig and R, and squared
             // in long to avoid overflow.
-            int dx = (int)Mechanics.WrapDx(s, e.Nx, o.Nx) >> 5;
-            int dy = (int)Mechanics.WrapDy(s, e.Ny, o.Ny) >> 5;
+            int dx = Mechanics.WrapDx(s, e.Nx, o.Nx) >> Fixed.VelocityShift;
+            int dy = Mechanics.WrapDy(s, e.Ny, o.Ny) >> Fixed.VelocityShift;
             long rr = e.Trig + o.R;
             if ((long)dx * dx + (long)dy * dy <= rr * rr)
             {
@@ -104,8 +104,8 @@ public static class Behaviors
             // Planets, finished elements and friendlies are skipped; every other solid enemy in
             // radius is hit, not only ships.
             if (!o.Solid || o.Fin || !Mechanics.IsEnemy(o, e) || o.K == Kind.Planet) continue;
-            int dx = (int)Mechanics.WrapDx(s, e.Nx, o.Nx) >> 5;
-            int dy = (int)Mechanics.WrapDy(s, e.Ny, o.Ny) >> 5;
+            int dx = Mechanics.WrapDx(s, e.Nx, o.Nx) >> Fixed.VelocityShift;
+            int dy = Mechanics.WrapDy(s, e.Ny, o.Ny) >> Fixed.VelocityShift;
             long rr = e.BlastR + o.R;
             if ((long)dx * dx + (long)dy * dy > rr * rr) continue;
             Mechanics.DoDamage(s, o, e.BlastDmg, e.Owner);
@@ -136,8 +136,8 @@ public static class Behaviors
             // Cloaked ships are invisible to drones; if no enemy qualifies the drone falls back to
             // its parent.
             if (o.K != Kind.Ship || !o.Solid || !Mechanics.IsEnemy(o, e) || o.Cloaked) continue;
-            int ddx = (int)Mechanics.WrapDx(s, e.Nx, o.Nx) >> 5;
-            int ddy = (int)Mechanics.WrapDy(s, e.Ny, o.Ny) >> 5;
+            int ddx = Mechanics.WrapDx(s, e.Nx, o.Nx) >> Fixed.VelocityShift;
+            int ddy = Mechanics.WrapDy(s, e.Ny, o.Ny) >> Fixed.VelocityShift;
             long d = (long)ddx * ddx + (long)ddy * ddy;
             if (d < bestD) { bestD = d; best = o; }
         }
@@ -152,7 +152,7 @@ public static class Behaviors
         int dy = Mechanics.WrapDy(s, e.Ny, best.Ny);
         int aim = Fixed.Arctan(dx, dy);
         // dist is in the shifted scale, compared against Fixed.Px values below.
-        int dist = Fixed.Isqrt((long)(dx >> 5) * (dx >> 5) + (long)(dy >> 5) * (dy >> 5));
+        int dist = Fixed.Isqrt((long)(dx >> Fixed.VelocityShift) * (dx >> Fixed.VelocityShift) + (long)(dy >> Fixed.VelocityShift) * (dy >> Fixed.VelocityShift));
         bool hostile = best.Team != e.Team;
 
         int targetFace;

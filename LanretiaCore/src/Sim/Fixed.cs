@@ -73,7 +73,7 @@ public static class Fixed
         if (n <= 0) return 0;
         // The double estimate may be off by one for large n; the two loops correct it to the exact
         // floor.
-        long i = (long)Math.Sqrt((double)n);
+        long i = (long)Math.Sqrt(n);
         while (i * i > n) i--;
         while ((i + 1) * (i + 1) <= n) i++;
         return (int)i;

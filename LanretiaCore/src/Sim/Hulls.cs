@@ -88,8 +88,8 @@ public static class Hulls
                         // Scaled by 4 to position units before rotating, so the result is not in
                         // display units.
                         double x = Fixed.Px(1) * pt.Item1, y = Fixed.Px(1) * pt.Item2;
-                        return ((int)Math.Truncate((x * cs - y * sn) / (1 << Fixed.SinShift)),
-                                (int)Math.Truncate((x * sn + y * cs) / (1 << Fixed.SinShift)));
+                        return ((int)Math.Truncate((x * cs - y * sn) / Fixed.SinScale),
+                                (int)Math.Truncate((x * sn + y * cs) / Fixed.SinScale));
                     }).ToArray()).ToArray();
                 }
                 Rotated[type] = table;

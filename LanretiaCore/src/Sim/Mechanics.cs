@@ -223,8 +223,8 @@ public static class Mechanics
     }
 
     // Wrapped displacement from a to b across the arena
-    public static int WrapDx(SimState s, int a, int b) => Fixed.WrapDelta(b - a, s.W * 32);
-    public static int WrapDy(SimState s, int a, int b) => Fixed.WrapDelta(b - a, s.H * 32);
+    public static int WrapDx(SimState s, int a, int b) => Fixed.WrapDelta(b - a, s.W * Fixed.VelocityScale);
+    public static int WrapDy(SimState s, int a, int b) => Fixed.WrapDelta(b - a, s.H * Fixed.VelocityScale);
 
     public static bool IsEnemy(Element a, Element b) => a.Team != b.Team;
 

@@ -169,11 +169,11 @@ public static class Ships
         {
             var d = Mechanics.SpawnMissile(s, ship, new MissileSpec
             {
-                Angle = FaceAngle(ship) + 32, Offset = 18, Speed = 24, Life = 216,
+                Angle = FaceAngle(ship) + Fixed.HalfCircle, Offset = 18, Speed = 24, Life = 216,
                 Damage = 0, Hp = 2, Radius = 4, Look = Look.Drone, Beh = Beh.Drone,
             });
-            // The drone starts facing sideways, 8 facings off the ship, matching its launch angle
-            // of +32.
+            // The drone starts facing backward, 8 facings (half a turn) off the ship, matching its
+            // launch angle.
             d.Fw = 10; d.Facing = Fixed.NormFacing(ship.Facing + 8); d.Mass = 1;
             Mechanics.Sound(s, "launch", ship);
         },
@@ -244,8 +244,8 @@ public static class Ships
             foreach (var o in s.Elements)
             {
                 if (o == ship || o.K == Kind.Planet || o.K == Kind.Laser || o.Gone || !o.Solid) continue;
-                int dx = (int)Mechanics.WrapDx(s, ship.Nx, o.Nx) >> 5;
-                int dy = (int)Mechanics.WrapDy(s, ship.Ny, o.Ny) >> 5;
+                int dx = Mechanics.WrapDx(s, ship.Nx, o.Nx) >> Fixed.VelocityShift;
+                int dy = Mechanics.WrapDy(s, ship.Ny, o.Ny) >> Fixed.VelocityShift;
                 int dist = Fixed.Isqrt((long)dx * dx + (long)dy * dy);
                 if (dist >= r) continue;
                 int ang = Fixed.Arctan(dx, dy);
@@ -300,7 +300,7 @@ public static class Ships
             }
             var m = Mechanics.SpawnMissile(s, ship, new MissileSpec
             {
-                Angle = FaceAngle(ship) + 32, Offset = 20, Speed = 10, Life = 480,
+                Angle = FaceAngle(ship) + Fixed.HalfCircle, Offset = 20, Speed = 10, Life = 480,
                 Damage = 0, Radius = 4, Look = Look.Mine, Beh = Beh.Mine,
             });
             // Arms after 16 frames, triggers at 40 px, and deals 5 damage within 60 px.
@@ -385,8 +385,8 @@ public static class Ships
         foreach (var b in s.Elements)
         {
             if (b == skip || !b.Solid || b.Fin) continue;
-            int dx = (int)Mechanics.WrapDx(s, x, b.Nx) >> 5;
-            int dy = (int)Mechanics.WrapDy(s, y, b.Ny) >> 5;
+            int dx = Mechanics.WrapDx(s, x, b.Nx) >> Fixed.VelocityShift;
+            int dy = Mechanics.WrapDy(s, y, b.Ny) >> Fixed.VelocityShift;
             // A 6 px margin beyond both radii keeps the blink from ending right against something.
             long rr = b.R + r + Fixed.Px(6);
             if ((long)dx * dx + (long)dy * dy < rr * rr) return true;

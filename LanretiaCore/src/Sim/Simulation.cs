@@ -18,8 +18,8 @@ public static class Simulation
         var s = new SimState
         {
             Seed = (int)((uint)seed % 2147483646u) + 1,
-            W = (int)(8192d * cfg.Arena) / 64 * 64,
-            H = (int)(7680d * cfg.Arena) / 64 * 64,
+            W = (int)(Mechanics.BaseW * cfg.Arena) / 64 * 64,
+            H = (int)(Mechanics.BaseH * cfg.Arena) / 64 * 64,
             Cfg = cfg,
         };
 
@@ -59,7 +59,7 @@ public static class Simulation
         var e = Mechanics.NewElement(s, new Element
         {
             K = Kind.Planet,
-            Hp = 200, Mass = 200, Life = 2, R = Mechanics.PlanetRadius, Hue = Mechanics.Rand(s) % 360,
+            Hp = 200, Mass = Mechanics.PlanetMass, Life = 2, R = Mechanics.PlanetRadius, Hue = Mechanics.Rand(s) % 360,
         });
         e.Nx = e.X = Fixed.W2V(s.W / 2);
         e.Ny = e.Y = Fixed.W2V(s.H / 2);
@@ -140,8 +140,8 @@ public static class Simulation
                 if (!e.Solid || e.Gone) continue;
                 // This takes the shortest offset across the wrapping edges; the shift by 5 drops
                 // the 1:32 fraction so the result compares with pixel radii.
-                long hdx = Fixed.WrapDelta(e.X - x, s.W * 32) >> 5;
-                long hdy = Fixed.WrapDelta(e.Y - y, s.H * 32) >> 5;
+                long hdx = Fixed.WrapDelta(e.X - x, s.W * Fixed.VelocityScale) >> Fixed.VelocityShift;
+                long hdy = Fixed.WrapDelta(e.Y - y, s.H * Fixed.VelocityScale) >> Fixed.VelocityShift;
                 long d2 = hdx * hdx + hdy * hdy;
                 if (Mechanics.IsGravityMass(e) && d2 <= (long)Mechanics.GravityRadius * Mechanics.GravityRadius) { safe = false; break; }
                 long safeDist = e.R + Fixed.Px(radius) + Fixed.Px(20);
@@ -153,8 +153,8 @@ public static class Simulation
             foreach (var other in s.Players)
             {
                 if (other.Status != PlayerStatus.Warp || other.Warp == null || other.Team == team) continue;
-                long hdx = Fixed.WrapDelta(other.Warp.X - x, s.W * 32) >> 5;
-                long hdy = Fixed.WrapDelta(other.Warp.Y - y, s.H * 32) >> 5;
+                long hdx = Fixed.WrapDelta(other.Warp.X - x, s.W * Fixed.VelocityScale) >> Fixed.VelocityShift;
+                long hdy = Fixed.WrapDelta(other.Warp.Y - y, s.H * Fixed.VelocityScale) >> Fixed.VelocityShift;
                 clearance = Math.Min(clearance, hdx * hdx + hdy * hdy);
             }
             if (!safe) continue;
@@ -182,7 +182,7 @@ public static class Simulation
         var pt = FindSpawnPoint(s, def.Radius, p.Team);
         p.Status = PlayerStatus.Warp;
         // The ship arrives on the 15th following frame.
-        p.Timer = 15;
+        p.Timer = Mechanics.HyperjumpLife;
         p.Warp = new WarpInfo { X = pt.X, Y = pt.Y, Facing = Fixed.NormFacing(Mechanics.Rand(s)), Type = type };
         Mechanics.Emit(s, new GameEvent { T = Ev.Warp, P = p.Idx, X = pt.X, Y = pt.Y });
     }
@@ -272,15 +272,15 @@ public static class Simulation
 
         if (e.TurnWait > 0)
             e.TurnWait--;
-        else if ((e.Inp & 3) != 0) // left or right
+        else if ((e.Inp & (Buttons.Left | Buttons.Right)) != 0)
         {
-            e.Facing = Fixed.NormFacing(e.Facing + ((e.Inp & 1) != 0 ? -1 : 1));
+            e.Facing = Fixed.NormFacing(e.Facing + ((e.Inp & Buttons.Left) != 0 ? -1 : 1));
             e.TurnWait = def.TurnWait;
         }
 
         if (e.ThrustWait > 0)
             e.ThrustWait--;
-        else if ((e.Inp & 4) != 0) // thrust
+        else if ((e.Inp & Buttons.Thrust) != 0)
         {
             var (atMax, beyond) = Mechanics.InertialThrust(e, def);
             e.FAtMax = atMax;
@@ -290,9 +290,9 @@ public static class Simulation
             e.Thrusting = true;
             if (!e.Cloaked)
             {
-                // Angles have 64 steps, so +32 puts the ion puff behind the hull. W2V scales R to
+                // Half a circle on from the facing puts the ion puff behind the hull. W2V scales R to
                 // match the 1:32 positions.
-                int ang = Fixed.FacingToAngle(e.Facing) + 32;
+                int ang = Fixed.FacingToAngle(e.Facing) + Fixed.HalfCircle;
                 int r = Fixed.W2V(e.R);
                 Mechanics.Emit(s, new GameEvent { T = Ev.Ion, X = e.X + Fixed.Cosine(ang, r), Y = e.Y + Fixed.Sine(ang, r), P = e.Owner });
             }
@@ -305,14 +305,14 @@ public static class Simulation
         var def = Ships.All[e.Type];
         if (e.WeaponCounter > 0)
             e.WeaponCounter--;
-        else if ((e.Inp & 8) != 0 && Mechanics.DeltaEnergy(e, def, -def.WeaponCost)) // weapon
+        else if ((e.Inp & Buttons.Weapon) != 0 && Mechanics.DeltaEnergy(e, def, -def.WeaponCost))
         {
             def.Fire(s, e);
             e.WeaponCounter = def.WeaponWait;
         }
         // SpecialCond is checked before energy is taken, so a refused special costs nothing.
         if (e.SpecialCounter > 0) e.SpecialCounter--;
-        if (def.Special != null && e.SpecialCounter == 0 && (e.Inp & 16) != 0 // special
+        if (def.Special != null && e.SpecialCounter == 0 && (e.Inp & Buttons.Special) != 0
             && (def.SpecialCond == null || def.SpecialCond(s, e))
             && Mechanics.DeltaEnergy(e, def, -def.SpecialCost))
         {
@@ -357,7 +357,7 @@ public static class Simulation
             {
                 e.Exploding = true;
                 e.Fin = true;
-                e.Life = 36;
+                e.Life = Mechanics.ExplosionFrames;
                 e.Solid = false;
                 e.Cloaked = false;
                 Mechanics.Emit(s, new GameEvent { T = Ev.Boom, X = e.X, Y = e.Y, P = e.Owner, Id = e.Id });
@@ -513,7 +513,7 @@ public static class Simulation
     /// <summary>Returns time-of-contact in [0,1], or null if shapes do not intersect within this tick.</summary>
     public static double? Sweep(SimState s, Element a, Element b)
     {
-        int wrapX = s.W * 32, wrapY = s.H * 32;
+        int wrapX = s.W * Fixed.VelocityScale, wrapY = s.H * Fixed.VelocityScale;
         double d0x = Fixed.WrapDelta(b.X - a.X, wrapX) / 32.0;
         double d0y = Fixed.WrapDelta(b.Y - a.Y, wrapY) / 32.0;
         double amx = (a.Nx - a.X) / 32.0, amy = (a.Ny - a.Y) / 32.0;
@@ -706,8 +706,8 @@ public static class Simulation
             {
                 // The controls are stalled after a hit: a TurnWait of 0 becomes 1, and a
                 // ThrustWait below 3 gains 3, so 2 becomes 5.
-                if (e.TurnWait < 1) e.TurnWait++;
-                if (e.ThrustWait < 3) e.ThrustWait += 3;
+                if (e.TurnWait < Mechanics.CollisionTurnWait) e.TurnWait++;
+                if (e.ThrustWait < Mechanics.CollisionThrustWait) e.ThrustWait += Mechanics.CollisionThrustWait;
             }
         }
         // Each side gets scalar / (own mass × total mass), which is the Sine term times the
@@ -715,18 +715,18 @@ public static class Simulation
         // of the term and the heavier 2/8.
         int accel = (int)(c.scalar / ((long)m * (c.m0 + c.m1)));
         Mechanics.DeltaVelocity(e, Fixed.Cosine(impact, accel), Fixed.Sine(impact, accel));
-        if (((Math.Abs(e.Vx) + Math.Abs(e.Vy)) >> 5) < 4)
+        if (((Math.Abs(e.Vx) + Math.Abs(e.Vy)) >> Fixed.VelocityShift) < 4)
             // ensure impact direction for near-zero-velocity contacts
             Mechanics.SetVelocityComponents(e, Fixed.Cosine(impact, Fixed.W2V(4) - 1), Fixed.Sine(impact, Fixed.W2V(4) - 1));
     }
 
     private static void CollideBodies(SimState s, Element a, Element b)
     {
-        int wrapX = s.W * 32, wrapY = s.H * 32;
+        int wrapX = s.W * Fixed.VelocityScale, wrapY = s.H * Fixed.VelocityScale;
         // Angles run in 64 steps. impact points from b to a, and dsAngle is its opposite, half a
         // turn (32) later.
         int impact = Fixed.Arctan(Fixed.WrapDelta(a.Nx - b.Nx, wrapX), Fixed.WrapDelta(a.Ny - b.Ny, wrapY));
-        int dsAngle = (impact + 32) & 63;
+        int dsAngle = Fixed.NormAngle(impact + Fixed.HalfCircle);
         int sAngle = a.Ang, rAngle = b.Ang;
         int relVx = a.Vx - b.Vx, relVy = a.Vy - b.Vy;
         int velAngle = Fixed.Arctan(relVx, relVy);
@@ -734,12 +734,12 @@ public static class Simulation
         // impactVel is the relative velocity's angle against the b-to-a direction. Within a
         // quarter turn (16) either way, a is not closing on b, so each element is pushed back
         // along its own Ang instead.
-        int impactVel = (velAngle - impact) & 63;
-        if (impactVel <= 16 || impactVel >= 48)
+        int impactVel = Fixed.NormAngle(velAngle - impact);
+        if (impactVel <= Fixed.Quadrant || impactVel >= Fixed.FullCircle - Fixed.Quadrant)
         {
-            impactVel = 32; // treat as head-on collision
-            impact = sAngle + 32;
-            dsAngle = rAngle + 32;
+            impactVel = Fixed.HalfCircle; // treat as head-on collision
+            impact = sAngle + Fixed.HalfCircle;
+            dsAngle = rAngle + Fixed.HalfCircle;
         }
         if (a.Nx == a.X && a.Ny == a.Y && b.Nx == b.X && b.Ny == b.Y)
         {
@@ -771,7 +771,7 @@ public static class Simulation
 
     private static void ApplyGravity(SimState s, Element planet)
     {
-        int wrapX = s.W * 32, wrapY = s.H * 32;
+        int wrapX = s.W * Fixed.VelocityScale, wrapY = s.H * Fixed.VelocityScale;
         const int maxDiag2 = 255 * 255;
         foreach (var e in s.Elements)
         {
@@ -874,7 +874,7 @@ public static class Simulation
         }
 
         // postprocess: wrap positions, clear sentinels, remove the dead
-        int wrapX = s.W * 32, wrapY = s.H * 32;
+        int wrapX = s.W * Fixed.VelocityScale, wrapY = s.H * Fixed.VelocityScale;
         int mark = 0;
         // The list is compacted in place and keeps its order. That order feeds Hash and every
         // later loop, so it must match on all machines.

@@ -31,7 +31,7 @@ public partial class BattleView : Node2D
     public int Me { get; private set; }
     public float Alpha { get; private set; }
     public Vector2 Cam { get; private set; }
-    public float ViewH { get; private set; } = 960f;
+    public float ViewH { get; private set; } = BaseViewH;
     public float Zoom { get; private set; } = 1f;
     public float HudWidth { get; private set; }
     public float Time { get; private set; }
@@ -139,7 +139,7 @@ public partial class BattleView : Node2D
         foreach (var e in s.Elements) if (e.K == Kind.Ship) ShipsById[e.Id] = e;
         // On viewports narrower than 700 px the HUD width is treated as 0, so the camera reserves
         // no space for it.
-        HudWidth = GetViewportRect().Size.X < 700 ? 0 : 214;
+        HudWidth = GetViewportRect().Size.X < 700 ? 0 : Hud.ColumnWidth;
 
         // The camera updates first so that Place, Near and the sound gate in the later steps use
         // this frame's Cam and ViewH.

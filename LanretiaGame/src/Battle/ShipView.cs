@@ -26,7 +26,7 @@ public partial class ShipView : Node2D {
         if (e.Exploding) {
             // The ship stays visible while p is above 0.82, fading out: p = 0.91 draws it at alpha
             // 0.5.
-            float p = e.Life / 36f;
+            float p = e.Life / (float)Mechanics.ExplosionFrames;
             if (p > 0.82f) ShipArt.DrawAt(this, Vector2.Zero, e.Type, e.Facing, Colors.White, 0, false, (p - 0.82f) / 0.18f);
             // The burst grows as p falls, from Scr(6) at p = 1 to 120 + Scr(6) at p = 0.
             float er = (1 - p) * 120 + V.Scr(6);
@@ -37,7 +37,7 @@ public partial class ShipView : Node2D {
         // Cloaked enemies are not drawn; cloaked allies pulse faintly.
         if (e.Cloaked && e.Team != V.MyTeam) return;
         float alpha = e.Cloaked ? 0.30f + 0.1f * Mathf.Sin(V.Time * 8) : 1f;
-        float thrust = ((e.Inp & 4) != 0 && !e.Cloaked) ? 0.6f + (float)GD.RandRange(0, 0.4) : 0f;
+        float thrust = ((e.Inp & Buttons.Thrust) != 0 && !e.Cloaked) ? 0.6f + (float)GD.RandRange(0, 0.4) : 0f;
         ShipArt.DrawAt(this, Vector2.Zero, e.Type, e.Facing, _flash > 0 ? Colors.White : col, thrust, V.ShowHitbox, alpha);
         if (e.Shield > 0) {
             float sr = (Ships.All[e.Type].Radius + 6) * 4;

@@ -27,7 +27,7 @@ public partial class ShotLayer : Node2D
     private void DrawWarp(Player p)
     {
         // Fades in as Timer counts down from 15: t is 0 at Timer 15 and 1 at Timer 0.
-        float t = 1f - p.Timer / 15f;
+        float t = 1f - p.Timer / (float)Mechanics.HyperjumpLife;
         // Facing is in sixteenths of a turn, so each step is PI/8; the direction vector treats 0
         // as straight up with Y growing downward.
         float ang = p.Warp!.Facing * MathF.PI / 8f;

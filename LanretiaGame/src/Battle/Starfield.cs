@@ -85,7 +85,7 @@ public partial class Starfield : Node2D
         }
         // Star size follows the square root of zoom. At ViewH 240, growth is 2, so the size
         // multiplier is 0.6 + 0.8 = 1.4.
-        float growth = MathF.Sqrt(960f / V.ViewH);
+        float growth = MathF.Sqrt(BattleView.BaseViewH / V.ViewH);
         foreach (var ly in _layers)
         {
             float sz = V.Scr(Math.Max(1f, ly.Size * (0.6f + 0.4f * growth)));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Lanretia.Core;
 using Lanretia.Core.Net;
 
 namespace Lanretia.Game.Net;
@@ -70,7 +71,7 @@ public sealed class PracticeHost
 
     public PracticeHost()
     {
-        Session = new("Practice", 4, Send, hostOwnsRoom: true);
+        Session = new("Practice", Rules.MaxPlayers, Send, hostOwnsRoom: true);
         Local = new(this);
     }
 

@@ -34,7 +34,7 @@ public partial class HomeScreen : Control
     private readonly LineEdit _code = new()
     {
         PlaceholderText = "CODE",
-        MaxLength = 4,
+        MaxLength = RoomServer.CodeLength,
         CustomMinimumSize = new Vector2(96, 0),
     };
 
@@ -197,7 +197,7 @@ public partial class HomeScreen : Control
         string code = _code.Text.Trim().ToUpperInvariant();
         // Codes of any other length are silently ignored, so a partial code never raises Join. The
         // join password is passed as typed, without trimming.
-        if (code.Length == 4) Join?.Invoke(code, _joinPassword.Text);
+        if (code.Length == RoomServer.CodeLength) Join?.Invoke(code, _joinPassword.Text);
     }
 
     public void SetRooms(RoomInfo[] rooms)
