@@ -520,18 +520,18 @@ public partial class Main : Node
     public override void _UnhandledInput(InputEvent e)
     {
         if (_match == null || e is not InputEventKey { Pressed: true, Echo: false } key) return;
-        if ((Key)key.PhysicalKeycode == Key.Escape)
+        if (key.PhysicalKeycode == Key.Escape)
         {
             if (_gameUi.Typing) _gameUi.CloseChat();
             else if (!_gameUi.ResultsOpen) _gameUi.ToggleMenu();
             GetViewport().SetInputAsHandled();
         }
-        else if (((Key)key.PhysicalKeycode is Key.Enter or Key.KpEnter) && !_gameUi.Typing)
+        else if ((key.PhysicalKeycode is Key.Enter or Key.KpEnter) && !_gameUi.Typing)
         {
             _gameUi.OpenChat();
             GetViewport().SetInputAsHandled();
         }
-        else if ((Key)key.PhysicalKeycode is >= Key.Key1 and <= Key.Key9 && !_gameUi.Typing
+        else if (key.PhysicalKeycode is >= Key.Key1 and <= Key.Key9 && !_gameUi.Typing
                  && _gameUi.PickNumber((int)key.PhysicalKeycode - (int)Key.Key0))
         {
             GetViewport().SetInputAsHandled();

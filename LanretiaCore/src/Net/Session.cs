@@ -497,7 +497,7 @@ public sealed class Session
             int w = results.Winner;
             // A negative winner means a draw. Otherwise the winner indexes Rules.TeamNames in team
             // mode, or results.Players in other modes.
-            Announce(w < 0 ? "The match ended in a draw." : (Settings.Mode == "teams" ? "Team " + Rules.TeamNames[w] + " wins!" : results.Players![w].Name + " wins!"));
+            Announce(w < 0 ? "The match ended in a draw." : (Settings.Mode == "teams" ? "Team " + Rules.TeamNames[w] + " wins!" : results.Players[w].Name + " wins!"));
         }
     }
 }

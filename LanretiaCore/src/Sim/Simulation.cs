@@ -658,7 +658,7 @@ public static class Simulation
         {
             // Touching the planet costs a quarter of crew (or Hp), at least 1: crew 10 loses 2,
             // and crew 3 loses 1.
-            int dmg = (e.K == Kind.Ship ? e.Crew : (int)e.Hp) >> 2;
+            int dmg = (e.K == Kind.Ship ? e.Crew : e.Hp) >> 2;
             if (dmg == 0) dmg = 1;
             Mechanics.DoDamage(s, e, dmg, e.K == Kind.Ship ? e.LastHitBy : -1);
             Mechanics.Sound(s, "thud", e);

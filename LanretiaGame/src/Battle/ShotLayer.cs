@@ -52,7 +52,7 @@ public partial class ShotLayer : Node2D
         var pc = Palette.Player(e.Owner);
         // The heading comes from velocity, so a projectile at rest draws along the +X axis because
         // Atan2(0, 0) is 0.
-        float ang = MathF.Atan2((float)e.Vy, (float)e.Vx);
+        float ang = MathF.Atan2(e.Vy, e.Vx);
         var d = new Vector2(MathF.Cos(ang), MathF.Sin(ang));
         switch (e.Look)
         {
@@ -138,10 +138,10 @@ public partial class ShotLayer : Node2D
         // a start point the beam collapses to a zero-length line at X, Y.
         var a0 = V.Place((e.HasStart ? e.Sx : e.X) / 32f, (e.HasStart ? e.Sy : e.Y) / 32f);
         // This end point ignores wrapping and is replaced below whenever a start point exists.
-        var a1 = a0 + new Vector2(e.X - (e.HasStart ? e.Sx : e.X), (float)(e.Y - (e.HasStart ? e.Sy : e.Y))) / 32f;
+        var a1 = a0 + new Vector2(e.X - (e.HasStart ? e.Sx : e.X), e.Y - (e.HasStart ? e.Sy : e.Y)) / 32f;
         if (e.HasStart)
         {
-            var d = new Vector2(e.X - e.Sx, (float)(e.Y - e.Sy)) / 32f;
+            var d = new Vector2(e.X - e.Sx, e.Y - e.Sy) / 32f;
             // A beam whose span exceeds half the arena is shortened by one arena width, so it
             // takes the shorter way across the wrap; for W = 100 and dx = 80, d.X becomes -20.
             if (Math.Abs(d.X) > V.S.W / 2f) d.X -= Math.Sign(d.X) * V.S.W;
