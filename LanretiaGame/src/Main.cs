@@ -509,7 +509,7 @@ public partial class Main : Node
             var me = _match.Me < state.Players.Count ? state.Players[_match.Me] : null;
             // Banners are checked in order: sync before warp-in, warp-in for the first 30 frames,
             // then the destroyed and decided states.
-            string banner = _match.P == null || _match.AwaitingSnapshot ? "Synchronising…"
+            string banner = _match.PredictedFrame == null || _match.AwaitingSnapshot ? "Synchronising…"
                 : state.Frame < 30 ? "Warping in — good hunting"
                 : me is { Status: PlayerStatus.Out } && !state.Over ? "Fleet destroyed — spectating"
                 : state.OverTimer > 0 ? "Battle decided…" : "";
@@ -582,7 +582,7 @@ public partial class Main : Node
     {
         if (_dev == null) return;
         GD.Print("[dev] args: " + string.Join(" ", _dev.Select(kv => $"{kv.Key}={kv.Value}")));
-        if (Dev("name") is { } id) _home.NameEdit.Text = id;
+        if (Dev("name") is { } name) _home.NameEdit.Text = name;
         if (Dev("server") is { } url) _home.ServerUrl = url;
         if (DevHas("stepzoom")) _stepZoom = true;
         if (DevHas("hitbox")) _showHitbox = true;
@@ -720,7 +720,7 @@ public partial class Main : Node
                 string file = $"{dir}/{Dev("name") ?? "shot"}-{_devShotN++:00}.png";
                 img.SavePng(file);
                 GD.Print($"[dev] shot {file}" + (_match != null
-                    ? $" frame={_match.C} predict={_match.PredictedFrames} desyncs={_match.Desyncs}"
+                    ? $" frame={_match.ConfirmedFrame} predict={_match.PredictedFrames} desyncs={_match.Desyncs}"
                     : ""));
             }
         }
@@ -729,7 +729,7 @@ public partial class Main : Node
         if (double.TryParse(Dev("quit-after"), System.Globalization.CultureInfo.InvariantCulture, out var qa) && _devT >= qa)
         {
             if (_match != null)
-                GD.Print($"[dev] final frame={_match.C} desyncs={_match.Desyncs} rtt={_conn?.RttMs:0}");
+                GD.Print($"[dev] final frame={_match.ConfirmedFrame} desyncs={_match.Desyncs} rtt={_conn?.RttMs:0}");
             // Clearing _dev stops the hooks from running again before the quit takes effect.
             _dev = null;
             Disconnect();

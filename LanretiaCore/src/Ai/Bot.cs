@@ -27,7 +27,7 @@ public sealed class Bot
     /// Shortest signed offset on a wrapping axis, in the range -size/2 to size/2. With size 100,
     /// a=90, b=10: (10-90)%100 = -80, plus 100 gives 20.
     /// </summary>
-    private static double Wd(int a, int b, int size) { double d = (b - a) % size; if (d > size / 2.0) d -= size; if (d < -size / 2.0) d += size; return d; }
+    private static double WrapDelta(int a, int b, int size) { double d = (b - a) % size; if (d > size / 2.0) d -= size; if (d < -size / 2.0) d += size; return d; }
 
     private readonly record struct Rel(double Dx, double Dy, double D);
 
@@ -35,7 +35,7 @@ public sealed class Bot
     {
         // Positions are in 1/32 units, so the wrap size is the arena size times 32 and the result
         // is scaled back down.
-        double dx = Wd(from.X, to.X, s.W * 32) / 32.0, dy = Wd(from.Y, to.Y, s.H * 32) / 32.0;
+        double dx = WrapDelta(from.X, to.X, s.W * 32) / 32.0, dy = WrapDelta(from.Y, to.Y, s.H * 32) / 32.0;
         return new(dx, dy, Math.Sqrt(dx * dx + dy * dy));
     }
 
@@ -155,24 +155,24 @@ public sealed class Bot
         int err = FacingErr(facing, desired);
         double d = tr.D;
         int steerFacing = desired;
-        bool thr2 = false;
+        bool thrust = false;
         if (ai.MinesBehind)
         {
             int back = Fixed.NormFacing(desired + 8);
             // Mine layers flee nose-away when close, so mines drop behind, and fire only with the
             // tail toward the target.
-            if (d < Fixed.Px(320)) { steerFacing = back; thr2 = true; }
-            else if (d > Fixed.Px(520)) thr2 = err <= 2;
+            if (d < Fixed.Px(320)) { steerFacing = back; thrust = true; }
+            else if (d > Fixed.Px(520)) thrust = err <= 2;
             if (FacingErr(facing, back) <= 3 && d < Fixed.Px(420)) btn |= Buttons.Weapon;
         }
         else
         {
             double preferred = ai.Range;
-            if (d > preferred * 0.85) thr2 = err <= 2;
+            if (d > preferred * 0.85) thrust = err <= 2;
             else if (d < preferred * 0.35 && me.Crew < def.MaxCrew / 3)
             {
                 steerFacing = Fixed.NormFacing(desired + 8);
-                thr2 = true;
+                thrust = true;
             }
             // Beam weapons (speed 0) need exact facing; shots get one facing of slack, or two when
             // very close.
@@ -183,21 +183,21 @@ public sealed class Bot
         if (threat != null && _level == 2 && threat < Fixed.Px(90) && (btn & Buttons.Weapon) == 0)
         {
             steerFacing = Fixed.NormFacing(FacingTo(thr.Dx, thr.Dy) + 4);
-            thr2 = true;
+            thrust = true;
         }
         btn |= TurnToward(facing, steerFacing);
-        if (thr2) btn |= Buttons.Thrust;
+        if (thrust) btn |= Buttons.Thrust;
         if (nearPlanet && pr.D < Fixed.Px(120) && Math.Abs(me.Vx) + Math.Abs(me.Vy) < 600) btn |= Buttons.Thrust;
         if (ai.Special != null && me.SpecialCounter == 0 && me.Energy >= def.SpecialCost)
         {
-            bool tnp = false;
+            bool targetNearPlanet = false;
             if (planet != null)
             {
-                var tr2 = RelOf(s, target, planet);
-                tnp = tr2.D < planet.R + Fixed.Px(70) && d < Fixed.Px(260);
+                var targetToPlanet = RelOf(s, target, planet);
+                targetNearPlanet = targetToPlanet.D < planet.R + Fixed.Px(70) && d < Fixed.Px(260);
             }
-            var cx = new AiContext { S = s, Ship = me, Def = def, Target = target, Dist = d, AimErr = err, ThreatDist = threat, NearPlanet = nearPlanet, TargetNearPlanet = tnp };
-            if (ai.Special(cx)) btn |= Buttons.Special;
+            var context = new AiContext { S = s, Ship = me, Def = def, Target = target, Dist = d, AimErr = err, ThreatDist = threat, NearPlanet = nearPlanet, TargetNearPlanet = targetNearPlanet };
+            if (ai.Special(context)) btn |= Buttons.Special;
         }
         // Easy drops weapon and special input on about 40% of its decision frames.
         if (_level == 0 && _rng.NextDouble() < 0.4) btn &= ~(Buttons.Weapon | Buttons.Special);

@@ -28,10 +28,10 @@ public sealed class ClientMatch {
     public SimState Confirmed { get; private set; } = null!;
     public SimState Display { get; private set; } = null!;
 
-    public int C => Confirmed.Frame;
-    public int N => Roster.Length;
-    public int? P { get; private set; }
-    public int PredictedFrames => (P ?? 0) - C;
+    public int ConfirmedFrame => Confirmed.Frame;
+    public int PlayerCount => Roster.Length;
+    public int? PredictedFrame { get; private set; }
+    public int PredictedFrames => (PredictedFrame ?? 0) - ConfirmedFrame;
     /// <summary>Progress into the displayed predicted frame, 0..1, for smoothing.</summary>
     public double Alpha => Math.Min(1.0, _acc / FrameMs);
     public bool AwaitingSnapshot { get; private set; }
@@ -63,9 +63,9 @@ public sealed class ClientMatch {
         if (AwaitingSnapshot) return;
         // A frame from the past is dropped; a gap ahead means frames were missed, so only a
         // snapshot can recover.
-        if (fr.F != C + 1) { if (fr.F > C + 1) RequestResync(nowMs); return; }
-        var ins = fr.ToInputs(N);
-        for (int i = 0; i < N; i++) _remote[i] = ins[i].Bits;
+        if (fr.F != ConfirmedFrame + 1) { if (fr.F > ConfirmedFrame + 1) RequestResync(nowMs); return; }
+        var ins = fr.ToInputs(PlayerCount);
+        for (int i = 0; i < PlayerCount; i++) _remote[i] = ins[i].Bits;
         Simulation.Step(Confirmed, ins);
         // A confirmed frame past the last logged one (confirmation outpaced the prediction) logs
         // its events here, since Step keeps only the latest frame's events.
@@ -75,22 +75,22 @@ public sealed class ClientMatch {
         if (fr.H is { } h && Simulation.Hash(Confirmed) != h) { Desyncs++; RequestResync(nowMs); }
         // With no prediction yet, or a prediction that fell behind confirmed, restart it one round
         // trip plus two frames ahead.
-        if (P == null || P < C) P = C + LeadFrames();
+        if (PredictedFrame == null || PredictedFrame < ConfirmedFrame) PredictedFrame = ConfirmedFrame + LeadFrames();
         _dirty = true;
     }
 
     void OnSnap(SimState state) {
         Confirmed = state;
         AwaitingSnapshot = false;
-        for (int i = 0; i < N && i < state.Players.Count; i++) _remote[i] = state.Players[i].LastInput;
+        for (int i = 0; i < PlayerCount && i < state.Players.Count; i++) _remote[i] = state.Players[i].LastInput;
         // Events up to the new tip count as already logged, so a snapshot never replays old sounds
         // or effects.
-        P = C + LeadFrames(); _lastEventFrame = P.Value;
+        PredictedFrame = ConfirmedFrame + LeadFrames(); _lastEventFrame = PredictedFrame.Value;
         _dirty = true;
     }
 
     void OnSync(int? margin) {
-        if (margin is not { } m || P is not { } p) return;
+        if (margin is not { } m || PredictedFrame is not { } p) return;
         LastMargin = m;
         // Margin is the host's reported offset for our input: below 1 speeds up to send earlier,
         // above 3 slows down.
@@ -100,7 +100,7 @@ public sealed class ClientMatch {
             // skipped frames.
             int shift = TargetMargin - m;
             for (int f = 1; f <= shift; f++) _local[p + f] = _lastLocal;
-            P = p + shift;
+            PredictedFrame = p + shift;
             _rate = 1.0;
         } else if (m < 1) _rate = 1.08;
         else if (m > 5) _rate = 0.90;
@@ -124,14 +124,14 @@ public sealed class ClientMatch {
 
     /// <summary>Advances the predicted frame and confirms finished ones.</summary>
     public void Update(double dtMs) {
-        if (P is not { } p || AwaitingSnapshot) return;
+        if (PredictedFrame is not { } p || AwaitingSnapshot) return;
         // The step is capped at 250 ms, so a stalled tab does not catch up in one huge burst.
         _acc += Math.Min(dtMs, 250) * _rate;
         while (_acc >= FrameMs) {
             _acc -= FrameMs;
             // At the prediction cap the leftover time is dropped rather than saved, so there is no
             // backlog burst once frames confirm.
-            if (p - C >= MaxPredict) { _acc = 0; break; }
+            if (p - ConfirmedFrame >= MaxPredict) { _acc = 0; break; }
             p++;
             int bits = _sampleInput();
             _lastLocal = bits;
@@ -139,18 +139,18 @@ public sealed class ClientMatch {
             _send(new Msg("in") { F = p, B = bits });
             _dirty = true;
         }
-        P = p;
-        while (_local.Count > 0 && _local.First().Key <= C) _local.Remove(_local.First().Key);
+        PredictedFrame = p;
+        while (_local.Count > 0 && _local.First().Key <= ConfirmedFrame) _local.Remove(_local.First().Key);
     }
 
     /// <summary>Re-simulates the predicted state from confirmed + buffered inputs.</summary>
     public void Predict() {
-        if (!_dirty || P is not { } p) return;
+        if (!_dirty || PredictedFrame is not { } p) return;
         _dirty = false;
         var s = Confirmed.Clone();
-        var ins = new FrameInput[N];
-        for (int f = C + 1; f <= p; f++) {
-            for (int i = 0; i < N; i++)
+        var ins = new FrameInput[PlayerCount];
+        for (int f = ConfirmedFrame + 1; f <= p; f++) {
+            for (int i = 0; i < PlayerCount; i++)
                 ins[i] = new FrameInput(i == Me ? _local.TryGetValue(f, out var b) ? b : _lastLocal : _remote[i]);
             Simulation.Step(s, ins);
             // Only frames beyond the last logged one add events; earlier predicted frames were

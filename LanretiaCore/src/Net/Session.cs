@@ -405,10 +405,10 @@ public sealed class Session
             case "in":
             {
                 if (m.F is not { } f || m.B is not { } b) return;
-                int min = _match!.Host.SubmitInput(slot.Idx, f, b);
+                int margin = _match!.Host.SubmitInput(slot.Idx, f, b);
                 // Keeps the smallest margin reported since the last sync, so a slot with no input
                 // in that window stays null.
-                _match.Margins[slot.Idx] = _match.Margins[slot.Idx] is { } prev ? Math.Min(prev, min) : min;
+                _match.Margins[slot.Idx] = _match.Margins[slot.Idx] is { } prev ? Math.Min(prev, margin) : margin;
                 return;
             }
             case "sel":

@@ -90,7 +90,7 @@ public sealed class GameEvent {
     public int Dmg;
     public int R;
 
-    // Teams involved; -1 = none.
+    // Players involved (Winner is a team); -1 = none.
     public int P = -1;
     public int Killer = -1;
     public int Victim = -1;

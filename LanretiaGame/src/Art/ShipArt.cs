@@ -86,7 +86,7 @@ public static class ShipArt
         }, new[] { (0f, 5f) }),
     };
 
-    private static Vector2[] V(IEnumerable<(double X, double Y)> pts) => pts.Select(p => new Vector2((float)p.X, (float)p.Y)).ToArray();
+    private static Vector2[] ToVectors(IEnumerable<(double X, double Y)> pts) => pts.Select(p => new Vector2((float)p.X, (float)p.Y)).ToArray();
     /// <summary>
     /// This repeats the first point so DrawPolyline closes the shape; the array must not be empty.
     /// </summary>
@@ -141,7 +141,7 @@ public static class ShipArt
                     new[] { Ink(new Color(1f, 0.94f, 0.7f, 0.95f)), Ink(new Color(1f, 0.94f, 0.7f, 0.95f)),
                         new Color(1f, 0.25f, 0, 0) });
 
-        var outline = V(Hulls.Shapes[type].Hull);
+        var outline = ToVectors(Hulls.Shapes[type].Hull);
         float minY = outline.Min(p => p.Y), maxY = outline.Max(p => p.Y);
         var top = Ink(Palette.Shade(color, -0.35f));
         var bottom = Ink(Palette.Shade(color, -0.78f));
@@ -161,7 +161,7 @@ public static class ShipArt
             switch (d)
             {
                 case PolyD p:
-                    var pts = V(p.Pts);
+                    var pts = ToVectors(p.Pts);
                     // Details are drawn in table order, so later entries sit on top; in "harrier"
                     // the cockpit comes before the plates.
                     ci.DrawColoredPolygon(pts, Ink(FillColor(p.Fill, color)));
@@ -211,7 +211,7 @@ public static class ShipArt
     {
         var xf = Transform2D.Identity.Rotated(rotation);
         foreach (var part in Hulls.HitPolys(type))
-            ci.DrawPolyline(Closed(V(part).Select(p => xf * p).ToArray()), new Color(1, 1, 0.3f, 0.9f));
+            ci.DrawPolyline(Closed(ToVectors(part).Select(p => xf * p).ToArray()), new Color(1, 1, 0.3f, 0.9f));
     }
 
     /// Icon radius in art pixels: hull bounding radius plus a little bow clearance.

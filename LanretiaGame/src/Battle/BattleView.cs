@@ -88,7 +88,7 @@ public partial class BattleView : Node2D
 
     // ---------------------------------------------------------------- frame
     /// Wrapped offsets for the tiled torus.
-    private static float Wd(float d, float size)
+    private static float WrapDelta(float d, float size)
     {
         // C# % keeps the sign of the dividend, so d can still be negative here. The next line
         // folds it into [-size/2, size/2]. Example: size 1000 and d 900 gives -100, the shorter
@@ -102,7 +102,7 @@ public partial class BattleView : Node2D
     /// wrap seam are drawn next to the view, not a world-width away.
     /// </summary>
     public Vector2 Place(float x, float y) =>
-        new(Cam.X + Wd(x - Cam.X, S.W), Cam.Y + Wd(y - Cam.Y, S.H));   // world px → world to draw (near cam)
+        new(Cam.X + WrapDelta(x - Cam.X, S.W), Cam.Y + WrapDelta(y - Cam.Y, S.H));   // world px → world to draw (near cam)
 
     /// <summary>
     /// Sim positions and velocities are in 1/32 world pixels. Alpha extrapolates by a fraction of a
@@ -120,8 +120,8 @@ public partial class BattleView : Node2D
     public Vector2 ToScreen(Vector2 world) => (world - _camera.GlobalPosition) * Zoom + GetViewportRect().Size / 2f;
 
     /// True when a wrapped world point is roughly within view of the camera.
-    public bool Near(float x, float y) => Mathf.Abs(Wd(x - Cam.X, S.W)) < ViewH * 0.6f * ViewAspect &&
-                                          Mathf.Abs(Wd(y - Cam.Y, S.H)) < ViewH * 0.6f;
+    public bool Near(float x, float y) => Mathf.Abs(WrapDelta(x - Cam.X, S.W)) < ViewH * 0.6f * ViewAspect &&
+                                          Mathf.Abs(WrapDelta(y - Cam.Y, S.H)) < ViewH * 0.6f;
 
     /// <summary>
     /// Max(1, ...) avoids dividing by zero on a zero-height viewport. The HUD strip is excluded
@@ -184,7 +184,7 @@ public partial class BattleView : Node2D
             // A target at exactly my position would add nothing, so it is skipped.
             if (v.Value.pos == myPos) continue;
             // The offset is wrapped, so the nearest target may lie across the seam.
-            var d = new Vector2(Wd(v.Value.pos.X - myPos.X, worldW), Wd(v.Value.pos.Y - myPos.Y, worldH));
+            var d = new Vector2(WrapDelta(v.Value.pos.X - myPos.X, worldW), WrapDelta(v.Value.pos.Y - myPos.Y, worldH));
             if (d.LengthSquared() < bestD) { bestD = d.LengthSquared(); best = d; }
         }
         // need: the view height that fits me and the nearest target.
@@ -221,8 +221,8 @@ public partial class BattleView : Node2D
             // frame.
             float k = 1 - Mathf.Exp(-dt * 9);                          // pan follows a moved player
             // The double modulo keeps Cam inside [0, size) even when the step crosses below zero.
-            Cam = new(((Cam.X + Wd(center.X - Cam.X, worldW) * k) % worldW + worldW) % worldW,
-                  ((Cam.Y + Wd(center.Y - Cam.Y, worldH) * k) % worldH + worldH) % worldH);
+            Cam = new(((Cam.X + WrapDelta(center.X - Cam.X, worldW) * k) % worldW + worldW) % worldW,
+                  ((Cam.Y + WrapDelta(center.Y - Cam.Y, worldH) * k) % worldH + worldH) % worldH);
             ViewH = StepZoom ? s0 : ViewH + (s0 - ViewH) * (1 - Mathf.Exp(-dt * 3.5f));   // zoom eases to that height (steps, or a smooth approach)
         }
         Zoom = vp.Y / ViewH;
@@ -414,7 +414,7 @@ public partial class BattleView : Node2D
             if (sound != null && Sfx != null)
             {
                 // gate by distance in *world* pixels (not screen), so far-off blasts stay silent even at max zoom-out.
-                float dx = Wd(at.X - Cam.X, S.W), dy = Wd(at.Y - Cam.Y, S.H);
+                float dx = WrapDelta(at.X - Cam.X, S.W), dy = WrapDelta(at.Y - Cam.Y, S.H);
                 // The same 1.3×ViewH radius is passed on, so the falloff range matches the gate.
                 if (new Vector2(dx, dy).Length() <= ViewH * 1.3f) Sfx.PlayAt(sound, Place(at.X, at.Y), vol, ViewH * 1.3f);
             }
@@ -452,7 +452,7 @@ public partial class BattleView : Node2D
             // until its life runs out.
             if (p.Kind == PKind.Seek && ShipsById.TryGetValue(p.Target, out var ship))
             {
-                var to = new Vector2(Wd(ship.X / 32f - p.Pos.X, S.W), Wd(ship.Y / 32f - p.Pos.Y, S.H));
+                var to = new Vector2(WrapDelta(ship.X / 32f - p.Pos.X, S.W), WrapDelta(ship.Y / 32f - p.Pos.Y, S.H));
                 // Max(1, ...) avoids dividing by zero when the particle sits on the ship.
                 float d = Math.Max(1f, to.Length());
                 p.Vel += to / d * 900 * dt;                                // accelerate toward the seek target

@@ -11,7 +11,6 @@ public partial class Hud : Control
 {
 	public static readonly Font Mono = new SystemFont { FontNames = ["Consolas", "Cascadia Mono", "Courier New"] };
 	public BattleView V = null!;
-	const float W = 214;
 
 	public override void _Ready()
 	{
@@ -22,7 +21,7 @@ public partial class Hud : Control
 	void Text(string text, Vector2 at, int size, Color color, HorizontalAlignment align = HorizontalAlignment.Left, float width = -1)
 		=> DrawString(Mono, at, text, align, width, size, color);
 
-	public const float ColumnWidth = W;
+	public const float ColumnWidth = 214;
 
 	public override void _Draw()
 	{
@@ -61,15 +60,15 @@ public partial class Hud : Control
 		// remaining time.
 		V.Feed.RemoveAll(f => now - f.At > 6000);
 		float fy = 22;
-		foreach (var (t, sys) in V.Feed)
+		foreach (var (t, parts) in V.Feed)
 		{
 			float fx = 12;
 			// Alpha stays 1 until the last 800 ms of the 6 s lifetime, then fades linearly to 0;
 			// e.g. 5.6 s old gives 400/800 = 0.5.
-			float aFor = Math.Min(1, (6000 - (now - t)) / 800f);
-			foreach (var (txt, c) in sys)
+			float alpha = Math.Min(1, (6000 - (now - t)) / 800f);
+			foreach (var (txt, c) in parts)
 			{
-				Text(txt, new(fx, fy), 13, new(c, aFor));
+				Text(txt, new(fx, fy), 13, new(c, alpha));
 				fx += Mono.GetStringSize(txt, fontSize: 13).X;
 			}
 			fy += 18;
@@ -124,8 +123,8 @@ public partial class Hud : Control
 		// Weapon and special readiness for my ship.
 		if (me && e != null && def != null && !e.Exploding)
 		{
-			Daemon(def.WeaponName, e.WeaponCounter, def.WeaponWait, def.WeaponCost, y + 90);
-			Daemon(def.SpecialName, e.SpecialCounter, def.SpecialWait, def.SpecialCost, y + 103);
+			Readiness(def.WeaponName, e.WeaponCounter, def.WeaponWait, def.WeaponCost, y + 90);
+			Readiness(def.SpecialName, e.SpecialCounter, def.SpecialWait, def.SpecialCost, y + 103);
 		}
 		return y + ch;
 
@@ -145,7 +144,7 @@ public partial class Hud : Control
 			Text(val.ToString(), new(bx + bw + 6, by + 9), 11, new(0.87f, 0.9f, 0.96f));
 		}
 
-		void Daemon(string label, int counter, int wait, int cost, float by)
+		void Readiness(string label, int counter, int wait, int cost, float by)
 		{
 			// Ready only when the cooldown is at zero and the battery covers the cost.
 			bool ok = counter == 0 && e.Energy >= cost;

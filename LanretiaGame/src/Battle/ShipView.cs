@@ -68,10 +68,10 @@ public partial class RockView : Node2D {
     public override void _Draw() {
         var verts = Shapes[_shape & 3].Select(p => p * _r).ToArray();
         // Shading runs diagonally, light at the lowest x + y and dark at the highest.
-        float total = verts.Min(p => p.Y + p.X), max = verts.Max(p => p.Y + p.X);
+        float min = verts.Min(p => p.Y + p.X), max = verts.Max(p => p.Y + p.X);
         var light = Color.FromHtml("#8d7a64");
         var dark = Color.FromHtml("#3a3028");
-        DrawPolygon(verts, verts.Select(p => light.Lerp(dark, (p.Y + p.X - total) / (max - total))).ToArray());
+        DrawPolygon(verts, verts.Select(p => light.Lerp(dark, (p.Y + p.X - min) / (max - min))).ToArray());
         DrawPolyline([.. verts, verts[0]], Color.FromHtml("#b8a288"), -1, false);
     }
 }

@@ -58,12 +58,12 @@ public partial class ShotLayer : Node2D
         {
             case Look.Bolt: case Look.Lance:
             {
-                bool mine = e.Look == Look.Lance;
-                float len = (mine ? 14 : 6) * 4;
+                bool lance = e.Look == Look.Lance;
+                float len = (lance ? 14 : 6) * 4;
                 // Each size is the larger of a scaled world size and a fixed pixel floor, which
                 // keeps shots visible when zoomed out.
-                DrawLine(pos - d * len, pos, new Color(pc, 0.5f), Math.Max(V.Scr(2f), 4f * (mine ? 2.4f : 1.6f)), true);
-                DrawLine(pos - d * len * 0.8f, pos, col, Math.Max(V.Scr(1f), 4f * (mine ? 1f : 0.7f)), true);
+                DrawLine(pos - d * len, pos, new Color(pc, 0.5f), Math.Max(V.Scr(2f), 4f * (lance ? 2.4f : 1.6f)), true);
+                DrawLine(pos - d * len * 0.8f, pos, col, Math.Max(V.Scr(1f), 4f * (lance ? 1f : 0.7f)), true);
                 break;
             }
             case Look.Shell:

@@ -56,7 +56,7 @@ public partial class Starfield : Node2D
     /// nearest copy on the toroidal arena. With size 1000, an offset of 700 becomes -300. C# %
     /// keeps the sign of d, so both directions need correcting.
     /// </summary>
-    private static float Wd(float d, float size)
+    private static float WrapDelta(float d, float size)
     {
         d %= size;
         if (d > size / 2) d -= size; else if (d < -size / 2) d += size;
@@ -66,8 +66,8 @@ public partial class Starfield : Node2D
     public override void _Draw()
     {
         var s = V.S;
-        // A zero width means Build has not sized anything yet, and Wd would then compute a modulo
-        // by zero.
+        // A zero width means Build has not sized anything yet, and WrapDelta would then compute a
+        // modulo by zero.
         if (s.W == 0) return;
         Vector2 cam = V.Cam;
 
@@ -80,7 +80,7 @@ public partial class Starfield : Node2D
         {
             // Nebulae move at 0.12 of the camera speed, so they drift more slowly than the slowest
             // star layer, which moves at 0.25.
-            var p = cam + new Vector2(Wd(ne.X - cam.X * 0.12f, s.W), Wd(ne.Y - cam.Y * 0.12f, s.H)) * 0.6f;
+            var p = cam + new Vector2(WrapDelta(ne.X - cam.X * 0.12f, s.W), WrapDelta(ne.Y - cam.Y * 0.12f, s.H)) * 0.6f;
             Art.Glow.Draw(this, p, ne.R * 0.6f, new Color(ne.C, 0.16f));
         }
         // Star size follows the square root of zoom. At ViewH 240, growth is 2, so the size
@@ -91,7 +91,7 @@ public partial class Starfield : Node2D
             float sz = V.Scr(Math.Max(1f, ly.Size * (0.6f + 0.4f * growth)));
             foreach (var st in ly.Pts)
             {
-                float rx = Wd(st.X - cam.X * ly.F, s.W), ry = Wd(st.Y - cam.Y * ly.F, s.H);
+                float rx = WrapDelta(st.X - cam.X * ly.F, s.W), ry = WrapDelta(st.Y - cam.Y * ly.F, s.H);
                 if (Math.Abs(rx) > halfW || Math.Abs(ry) > halfH) continue;
                 DrawRect(new Rect2(cam.X + rx, cam.Y + ry, sz, sz), new Color(st.C, ly.Alpha));
             }

@@ -28,11 +28,11 @@ public class ClientMatchTests
     public void Frames_confirm_in_order_and_local_keys_are_sent_and_predicted()
     {
         for (int i = 0; i < 20; i++) Feed();
-        Assert.Equal(20, _client.C);
-        int p = _client.P!.Value;
-        Assert.InRange(p - _client.C, 1, 5);          // 100 ms round trip: 3 frames ahead, plus 2
+        Assert.Equal(20, _client.ConfirmedFrame);
+        int p = _client.PredictedFrame!.Value;
+        Assert.InRange(p - _client.ConfirmedFrame, 1, 5);          // 100 ms round trip: 3 frames ahead, plus 2
         _client.Update(1000.0 / 24 * 3 + 1);
-        Assert.Equal(p + 3, _client.P);
+        Assert.Equal(p + 3, _client.PredictedFrame);
         Assert.Equal([p + 1, p + 2, p + 3], _sent.Where(m => m.T == "in").Select(m => m.F!.Value));
         Assert.All(_sent, m => Assert.Equal(Buttons.Thrust, m.B));
         _client.Predict();
@@ -53,7 +53,7 @@ public class ClientMatchTests
         Assert.Single(_sent, m => m.T == "resync");
         _client.Handle(new Msg("snap") { State = _host.State.Clone() }, 600);
         Assert.False(_client.AwaitingSnapshot);
-        Assert.Equal(_host.Frame, _client.C);
+        Assert.Equal(_host.Frame, _client.ConfirmedFrame);
         while (_host.Frame % MatchHost.HashEvery != MatchHost.HashEvery - 1) Feed(700);
         var r = _host.Tick();
         r.H = r.H!.Value + 1;
@@ -68,14 +68,14 @@ public class ClientMatchTests
         Feed();
         int Frames(int margin)
         {
-            int before = _client.P!.Value;
+            int before = _client.PredictedFrame!.Value;
             _client.Handle(new Msg("sync") { M = margin }, 0);
             for (int i = 0; i < 8; i++)
             {
                 _client.Update(250);
-                while (_client.C < _client.P - 2) Feed();  // confirmed keeps up, clear of the prediction cap
+                while (_client.ConfirmedFrame < _client.PredictedFrame - 2) Feed();  // confirmed keeps up, clear of the prediction cap
             }
-            return _client.P!.Value - before;
+            return _client.PredictedFrame!.Value - before;
         }
         int steady = Frames(2);
         Assert.InRange(steady, 47, 49);                    // two seconds at 24 a second
