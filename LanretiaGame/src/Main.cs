@@ -688,9 +688,9 @@ public partial class Main : Node
                 _devFlyBits = _devRng.Next(6) switch
                 {
                     0 => Buttons.Thrust,                          // forward
-                    1 => Buttons.Thrust | Buttons.Left,          // forward + inset left
-                    2 => Buttons.Right,                           // inset right
-                    3 => Buttons.Left,                            // inset left
+                    1 => Buttons.Thrust | Buttons.Left,          // forward + turn left
+                    2 => Buttons.Right,                           // turn right
+                    3 => Buttons.Left,                            // turn left
                     4 => Buttons.Thrust | Buttons.Special,       // forward + special
                     _ => 0,                                        // drift
                 };
@@ -698,8 +698,8 @@ public partial class Main : Node
             }
             (string Action, int Bit)[] keys =
             [
-                ("sf_thrust", Buttons.Thrust), ("sf_left", Buttons.Left),
-                ("sf_right", Buttons.Right), ("sf_fire", Buttons.Weapon), ("sf_special", Buttons.Special),
+                (Controls.Thrust, Buttons.Thrust), (Controls.Left, Buttons.Left),
+                (Controls.Right, Buttons.Right), (Controls.Fire, Buttons.Weapon), (Controls.Special, Buttons.Special),
             ];
             foreach (var key in keys)
                 if ((_devFlyBits & key.Bit) != 0) Input.ActionPress(key.Action);
