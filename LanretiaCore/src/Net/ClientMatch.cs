@@ -9,7 +9,6 @@ public sealed class ClientMatch {
     // Target the local input to arrive (youFrame) at confirmed+TargetMargin.
     const int TargetMargin = 2;
     const int MaxPredict = 40; // never run this many frames beyond confirmed
-    const double FrameMs = Mechanics.FrameMs;
     readonly Action<Msg> _send;
     readonly Func<double> _rttMs;
     readonly Func<int> _sampleInput;
@@ -33,7 +32,7 @@ public sealed class ClientMatch {
     public int? PredictedFrame { get; private set; }
     public int PredictedFrames => (PredictedFrame ?? 0) - ConfirmedFrame;
     /// <summary>Progress into the displayed predicted frame, 0..1, for smoothing.</summary>
-    public double Alpha => Math.Min(1.0, _acc / FrameMs);
+    public double Alpha => Math.Min(1.0, _acc / Mechanics.FrameMs);
     public bool AwaitingSnapshot { get; private set; }
     public int Desyncs { get; private set; }
     public int? LastMargin { get; private set; }
@@ -120,15 +119,15 @@ public sealed class ClientMatch {
     /// <summary>
     /// For example, 100 ms RTT at about 41.7 ms per frame gives ceil(2.4) + 2 = 5 frames of lead.
     /// </summary>
-    int LeadFrames() => (int)Math.Ceiling(_rttMs() / FrameMs) + 2;
+    int LeadFrames() => (int)Math.Ceiling(_rttMs() / Mechanics.FrameMs) + 2;
 
     /// <summary>Advances the predicted frame and confirms finished ones.</summary>
     public void Update(double dtMs) {
         if (PredictedFrame is not { } p || AwaitingSnapshot) return;
         // The step is capped at 250 ms, so a stalled tab does not catch up in one huge burst.
         _acc += Math.Min(dtMs, 250) * _rate;
-        while (_acc >= FrameMs) {
-            _acc -= FrameMs;
+        while (_acc >= Mechanics.FrameMs) {
+            _acc -= Mechanics.FrameMs;
             // At the prediction cap the leftover time is dropped rather than saved, so there is no
             // backlog burst once frames confirm.
             if (p - ConfirmedFrame >= MaxPredict) { _acc = 0; break; }
